@@ -145,7 +145,7 @@ namespace WpfLockscreen.Models
         /// empty-list initializer remains only when the key is absent.
         /// </summary>
         [JsonProperty("timeBasedWarnings")]
-        [JsonConverter(typeof(Converters.TimeBasedWarningsConverter))]
+        [JsonConverter(typeof(TimeBasedWarningsConverter))]
         public List<TimeBasedWarning> TimeBasedWarnings { get; set; } = new();
 
         /// <summary>

@@ -315,6 +315,22 @@ namespace WpfLockscreen.Services
             }
         }
 
+        /// <summary>
+        /// Re-reads the booking file when its last write time has changed and
+        /// refreshes the cache; otherwise returns the cached list.
+        /// </summary>
+        private async Task<List<Booking>> LoadBookingsFromFileAsync()
+        {
+            var writeTimeUtc = File.Exists(_bookingFilePath) ? File.GetLastWriteTimeUtc(_bookingFilePath) : DateTime.MinValue;
+            if (writeTimeUtc != _lastFileWriteTimeUtc || writeTimeUtc == DateTime.MinValue)
+            {
+                _cachedBookings = await ReadBookingsFromFileAsync();
+                _lastFileWriteTimeUtc = writeTimeUtc;
+            }
+
+            return _cachedBookings;
+        }
+
         private async Task SaveBookingsToFileAsync(List<Booking> bookings)
         {
             try

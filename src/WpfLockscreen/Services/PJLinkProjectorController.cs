@@ -58,7 +58,7 @@ public class PJLinkProjectorController : IProjectorController, System.IDisposabl
     // --- bounded last-known-state cache ------------------------------------
 
     /// <summary>Last observed power state; valid while <see cref="_lastStateUpdateTicks"/> is set.</summary>
-    private PjLinkPowerState _lastPowerState = PjLinkPowerState.Off;
+    private PjLinkPowerState _lastPowerState = PjLinkPowerState.Standby;
 
     /// <summary>Tick timestamp of the cached state, or -1 when empty.</summary>
     private long _lastStateUpdateTicks = -1;
@@ -191,7 +191,7 @@ public class PJLinkProjectorController : IProjectorController, System.IDisposabl
         if (!this.IsEnabled)
         {
             this._logger.LogDebug("PJLink disabled - simulating successful turn OFF");
-            this.SetCachedState(PjLinkPowerState.Off);
+            this.SetCachedState(PjLinkPowerState.Standby);
             return System.Threading.Tasks.Task.FromResult(true);
         }
 
@@ -516,7 +516,7 @@ public class PJLinkProjectorController : IProjectorController, System.IDisposabl
         }
     }
 
-    private void SetCachedState(bool isOn) => this.SetCachedState(isOn ? PjLinkPowerState.On : PjLinkPowerState.Off);
+    private void SetCachedState(bool isOn) => this.SetCachedState(isOn ? PjLinkPowerState.On : PjLinkPowerState.Standby);
 
     private void SetCachedState(PjLinkPowerState state)
     {

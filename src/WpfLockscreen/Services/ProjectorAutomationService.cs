@@ -99,7 +99,7 @@ public sealed class ProjectorAutomationService : IProjectorAutomationService, ID
         _logger.LogDebug(
             "Projector command skipped ({Reason}) - {Why}",
             reason,
-            _mode == BookingControlMode.None
+            _mode == BookingControlMode.NotRegistered
                 ? "no projector is registered for this bay, so there is nothing to connect to"
                 : "booking-driven control is disabled for this bay's projector");
         return true;
@@ -168,7 +168,7 @@ public sealed class ProjectorAutomationService : IProjectorAutomationService, ID
         }
 
         var desired = await _resolver.ResolveAsync(locked, ct).ConfigureAwait(false);
-        if (desired == DesiredProjectorState.Unknown) return;
+        if (desired == DesiredProjectorState.Hold) return;
 
         // Read the lamp before deciding, rather than acting on our assumption of its state: the
         // lamp can be switched outside this app, and the anti-cycling floor below only judges
@@ -201,7 +201,7 @@ public sealed class ProjectorAutomationService : IProjectorAutomationService, ID
     private static bool? Decide(DesiredProjectorState desired, PjLinkPowerState observed)
         => (desired, observed) switch
         {
-            (DesiredProjectorState.On, PjLinkPowerState.Off) => true,
+            (DesiredProjectorState.On, PjLinkPowerState.Standby) => true,
             (DesiredProjectorState.Off, PjLinkPowerState.On) => false,
             // Mid warm-up or cool-down: whatever is happening is expected to complete.
             _ => null,

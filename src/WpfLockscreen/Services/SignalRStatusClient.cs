@@ -3,8 +3,6 @@ using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging;
 using WpfLockscreen.Models;
-using WpfLockscreen.Services.Constants;
-using WpfLockscreen.Services.Net;
 
 namespace WpfLockscreen.Services;
 

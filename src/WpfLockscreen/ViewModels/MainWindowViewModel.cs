@@ -245,7 +245,7 @@ namespace WpfLockscreen.ViewModels
                             ? $"{bookingStart:HH:mm} – {bookingEnd:HH:mm}"
                             : $"{bookingStart:HH:mm}";
                         var customerName = showNames ? BuildPrivacyName(booking) : _localizationService.GetString("BookedSlot");
-                        slots.Add(new ScheduleSlot(timeLabel, customerName, HasBooking: true));
+                        slots.Add(new ScheduleSlot(timeLabel, customerName, IsBooked: true));
 
                         var next = cursor.AddHours(1);
                         while (next < bookingEnd) next = next.AddHours(1);
@@ -253,7 +253,7 @@ namespace WpfLockscreen.ViewModels
                     }
                     else
                     {
-                        slots.Add(new ScheduleSlot(cursor.ToString("HH:mm"), string.Empty, HasBooking: false));
+                        slots.Add(new ScheduleSlot(cursor.ToString("HH:mm"), string.Empty, IsBooked: false));
                         cursor = slotEnd;
                     }
                 }

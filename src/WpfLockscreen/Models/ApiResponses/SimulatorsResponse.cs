@@ -6,7 +6,6 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using WpfLockscreen.Converters;
 
 namespace WpfLockscreen.Models.ApiResponses
 {

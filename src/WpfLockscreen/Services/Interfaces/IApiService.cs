@@ -32,7 +32,8 @@ public interface IApiService
     System.Threading.Tasks.Task<JArray?> FetchBookingsAsync(
         System.Threading.CancellationToken cancellationToken =
             default,
-        bool allowCachedFallback = true);
+        bool allowCachedFallback = true,
+        bool isInitializationFetch = false);
 
     /// <summary>Fetches the active advertisement metadata; null on failure.</summary>
     System.Threading.Tasks.Task<JObject?>

@@ -27,6 +27,6 @@ public interface IBookingOrchestrationService
     /// <summary>
     /// The coherent snapshot tuple of current, upcoming and ending-soon bookings.
     /// </summary>
-    System.Threading.Tasks.Task<System.ValueTuple<Booking?, Booking?, Booking?>>
+    System.Threading.Tasks.Task<(Booking? Current, Booking? NextUpcoming, Booking? EndingSoon)>
         GetBookingStateSnapshotAsync(System.Threading.CancellationToken ct = default);
 }

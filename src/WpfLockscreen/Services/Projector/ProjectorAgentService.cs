@@ -763,7 +763,7 @@ public sealed class ProjectorAgentService : IProjectorAgentService, IAsyncDispos
 
         bool serverOwns = ServerOwnsProjectorControl;
         _automation.SetBookingControlMode(
-            serverOwns ? BookingControlMode.ServerOwned : BookingControlMode.Local,
+            serverOwns ? BookingControlMode.Enabled : BookingControlMode.Disabled,
             serverOwns ? "a registered projector has automationEnabled: true" : "every registered projector has automationEnabled: false");
     }
 

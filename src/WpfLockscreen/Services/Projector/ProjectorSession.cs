@@ -675,12 +675,12 @@ internal sealed class ProjectorSession : IAsyncDisposable
         {
             CommandId = dto.CommandId,
             ProjectorId = dto.ProjectorId,
-            Outcome = reachable ? ProjectorCommandOutcome.Succeeded : ProjectorCommandOutcome.Failed,
+            Outcome = reachable ? ProjectorCommandOutcome.Accepted : ProjectorCommandOutcome.Failed,
             FailureKind = reachable
                 ? null
                 : status.Reachability == ProjectorReachability.AuthenticationFailed
                     ? PjLinkFailureKind.AuthenticationFailed
-                    : PjLinkFailureKind.ProjectorUnreachable,
+                    : PjLinkFailureKind.Unreachable,
             ObservedPowerState = status.PowerState,
             FailureMessage = status.FailureMessage
         }, ct).ConfigureAwait(false);
@@ -790,7 +790,7 @@ internal sealed class ProjectorSession : IAsyncDisposable
         {
             CommandId = dto.CommandId,
             ProjectorId = dto.ProjectorId,
-            Outcome = result.Success ? ProjectorCommandOutcome.Succeeded : ProjectorCommandOutcome.Failed,
+            Outcome = result.Success ? ProjectorCommandOutcome.Accepted : ProjectorCommandOutcome.Failed,
             FailureKind = result.Success ? null : result.FailureKind,
             ErrorCode = result.ErrorCode,
             PjLinkResponse = result.Response?.Raw,
