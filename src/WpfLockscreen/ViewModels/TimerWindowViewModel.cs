@@ -76,7 +76,7 @@ namespace WpfLockscreen.ViewModels
             InitializeTimer();
             UpdateBookingQRCode();
 
-            ButtonText = _localizationService.GetString("Click To Extend");
+            ButtonText = _localizationService.GetString("ClickToExtend");
             MessageText = _localizationService.GetString("Want to play more?");
 
             // Subscribe to warning events
