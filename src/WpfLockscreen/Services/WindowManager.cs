@@ -63,10 +63,13 @@ public class WindowManager : IWindowManager
                 if (!window.IsVisible)
                 {
                     window.Show();
+                    window.Activate();
                 }
                 window.WindowState = WindowState.Maximized;
-                window.Topmost = true;
-                window.Activate();
+                if (!window.IsTopmostEnforcementSuspended)
+                {
+                    window.Topmost = true;
+                }
             }, () => window.IsVisible, reason);
 
             if (error != null)
