@@ -65,7 +65,7 @@ public interface IApiService
     /// <summary>
     /// Posts a screen status report to POST /api/simulator/status.
     /// </summary>
-    System.Threading.Tasks.Task<StatusReportAck>
+    System.Threading.Tasks.Task<StatusReportAck?>
         PostStatusReportAsync(
         ScreenStatusRequest request,
         System.Threading.CancellationToken cancellationToken = default);
