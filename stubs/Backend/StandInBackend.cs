@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.SignalR;
 
 namespace Stubs.Backend;
 
@@ -29,21 +30,25 @@ public sealed class StandInBackend : IAsyncDisposable
 
     /// <summary>
     /// Starts the stand-in on 127.0.0.1. Port: <paramref name="port"/> (0 = a free one), else the
-    /// seed's "port". Seed: <paramref name="seedPath"/>, else backend-seed.json beside the program.
+    /// seed's "port". Seed: <paramref name="seedPath"/>, else backend-seed.json beside the program;
+    /// or the data of an earlier run (<paramref name="store"/>: a restart).
     /// </summary>
-    public static async Task<StandInBackend> StartAsync(int? port = null, string? seedPath = null)
+    public static async Task<StandInBackend> StartAsync(int? port = null, string? seedPath = null, BackendStore? store = null)
     {
-        var store = BackendStore.Load(seedPath ?? Path.Combine(AppContext.BaseDirectory, "backend-seed.json"));
+        store ??= BackendStore.Load(seedPath ?? Path.Combine(AppContext.BaseDirectory, "backend-seed.json"));
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions
         {
             ContentRootPath = AppContext.BaseDirectory,
             Args = ["--hostBuilder:reloadConfigOnChange=false", "--Logging:LogLevel:Default=Warning"]
         });
         builder.Services.AddSingleton(store);
+        builder.Services.AddSignalR();
+        builder.Services.Configure<HostOptions>(options => options.ShutdownTimeout = TimeSpan.FromSeconds(1));
         var app = builder.Build();
         app.Urls.Add($"http://127.0.0.1:{port ?? (int?)store.Seed["port"] ?? 5080}");
         app.Use(RequireToken);
-        MapEndpoints(app, store);
+        MapEndpoints(app, store, app.Services.GetRequiredService<IHubContext<SimulatorHub>>());
+        app.MapHub<SimulatorHub>("/hubs/simulator");
         await app.StartAsync();
         var url = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new StandInBackend(app, store, url.TrimEnd('/'));
@@ -74,8 +79,11 @@ public sealed class StandInBackend : IAsyncDisposable
         return next(context);
     }
 
-    private static void MapEndpoints(WebApplication app, BackendStore store)
+    private static void MapEndpoints(WebApplication app, BackendStore store, IHubContext<SimulatorHub> hub)
     {
+        // The bays of a space, or all bays when no space is named.
+        IClientProxy Bays(string? spaceId) => spaceId == null ? hub.Clients.All : hub.Clients.Group(SimulatorHub.Group(spaceId));
+
         var seed = store.Seed;
         app.MapMethods("/", ["GET", "HEAD"], () => Results.Text("stand-in backend"));
 
@@ -178,9 +186,44 @@ public sealed class StandInBackend : IAsyncDisposable
                 ? Results.Json(new JsonArray())
                 : Results.Unauthorized());
 
-        // Control endpoints for tries and tests (no token).
-        app.MapPost("/control/bookings", (JsonObject booking) => Results.Json(store.PutBooking(booking).Booking));
-        app.MapDelete("/control/bookings/{uuid}", (string uuid) => store.DeleteBooking(uuid) is null ? Results.NotFound() : Results.Ok());
-        app.MapPost("/control/pause", (JsonObject pause) => Results.Json(store.SetPause(pause)));
+        // Control endpoints for tries and tests (no token); changes are pushed to the bays.
+        app.MapPost("/control/bookings", async (JsonObject body) =>
+        {
+            var (booking, isNew) = store.PutBooking(body);
+            await Bays((string?)booking["spaceId"]).SendAsync(isNew ? "NewBooking" : "BookingUpdated", booking);
+            return Results.Json(booking);
+        });
+        app.MapDelete("/control/bookings/{uuid}", async (string uuid) =>
+        {
+            if (store.DeleteBooking(uuid) is not { } booking)
+            {
+                return Results.NotFound();
+            }
+
+            await Bays((string?)booking["spaceId"]).SendAsync("BookingDeleted", (string?)booking["uuid"]);
+            return Results.Ok();
+        });
+        app.MapPost("/control/pause", async (JsonObject body) =>
+        {
+            var pause = store.SetPause(body);
+            await Bays((string?)pause["spaceId"]).SendAsync("ScreenPause", pause);
+            return Results.Json(pause);
+        });
+        app.MapPost("/control/api-pause", async (JsonObject pause) =>
+        {
+            pause["timestamp"] = DateTime.UtcNow;
+            await Bays((string?)pause["spaceId"]).SendAsync("ApiPause", pause);
+            return Results.Json(pause);
+        });
+        app.MapPost("/control/command", async (JsonObject command) =>
+        {
+            await Bays((string?)command["spaceId"]).SendAsync("Command", (string?)command["name"], command["data"]);
+            return Results.Ok();
+        });
+        app.MapPost("/control/message", async (JsonObject message) =>
+        {
+            await Bays((string?)message["spaceId"]).SendAsync("DirectMessage", message);
+            return Results.Ok();
+        });
     }
 }

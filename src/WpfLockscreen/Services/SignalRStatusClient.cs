@@ -1,6 +1,8 @@
 using System.Net.Http.Headers;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using WpfLockscreen.Models;
 
@@ -14,6 +16,7 @@ public sealed class SignalRStatusClient : IAsyncDisposable
     private readonly string _hubUrl;
     private readonly Func<Task<string?>> _accessTokenProvider;
     private readonly ILogger<SignalRStatusClient> _logger;
+    private readonly Action<HubConnection>? _configureConnection;
     private readonly SemaphoreSlim _connectionLock = new(1, 1);
     private static readonly TimeSpan HealthCheckInterval = TimeSpan.FromSeconds(60);
     private static readonly TimeSpan HealthCheckTimeout = TimeSpan.FromSeconds(10);
@@ -32,6 +35,9 @@ public sealed class SignalRStatusClient : IAsyncDisposable
     public event Action<object>? StatusAck;
     public event Action<object>? ScreenStatusUpdated;
 
+    /// <summary>"Connected" after every (re)connect, "Reconnecting", "Disconnected".</summary>
+    public event Action<string>? ConnectionStatusChanged;
+
     /// <summary>
     /// Indicates whether the SignalR connection is currently active.
     /// </summary>
@@ -40,11 +46,13 @@ public sealed class SignalRStatusClient : IAsyncDisposable
     public SignalRStatusClient(
         string hubUrl,
         Func<Task<string?>> accessTokenProvider,
-        ILogger<SignalRStatusClient> logger)
+        ILogger<SignalRStatusClient> logger,
+        Action<HubConnection>? configureConnection = null)
     {
         _hubUrl = hubUrl;
         _accessTokenProvider = accessTokenProvider;
         _logger = logger;
+        _configureConnection = configureConnection;
     }
 
     /// <summary>
@@ -64,6 +72,8 @@ public sealed class SignalRStatusClient : IAsyncDisposable
                 TimeSpan.FromSeconds(10),
                 TimeSpan.FromSeconds(30)
             })
+            // Enums travel as strings on this hub (ProjectorProtocol).
+            .AddJsonProtocol(options => options.PayloadSerializerOptions.Converters.Add(new JsonStringEnumConverter()))
             .ConfigureLogging(logging => logging.SetMinimumLevel(LogLevel.Information))
             .Build();
 
@@ -91,6 +101,7 @@ public sealed class SignalRStatusClient : IAsyncDisposable
         connection.Reconnecting += exception =>
         {
             _logger.LogWarning("SignalR reconnecting: {Message}", exception?.Message);
+            ConnectionStatusChanged?.Invoke("Reconnecting");
             return Task.CompletedTask;
         };
 
@@ -102,15 +113,18 @@ public sealed class SignalRStatusClient : IAsyncDisposable
 
             // Re-register screen after reconnection
             await TryRegisterScreenAsync(CancellationToken.None);
+            ConnectionStatusChanged?.Invoke("Connected");
         };
 
         // Handle closed
         connection.Closed += exception =>
         {
             _logger.LogWarning("SignalR connection closed: {Message}", exception?.Message);
+            ConnectionStatusChanged?.Invoke("Disconnected");
             return Task.CompletedTask;
         };
 
+        _configureConnection?.Invoke(connection);
         return connection;
     }
 
@@ -149,12 +163,22 @@ public sealed class SignalRStatusClient : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Invokes a hub method on the (re)established connection and returns its result; throws on failure.
+    /// </summary>
+    public async Task<T> InvokeAsync<T>(string method, object?[] args, CancellationToken ct = default)
+    {
+        await EnsureConnectedAsync(ct);
+        return await _connection!.InvokeCoreAsync<T>(method, args, ct);
+    }
+
     private async Task EnsureConnectedAsync(CancellationToken ct)
     {
         // Fast path - no locks needed for read-only check
         if (_connection?.State == HubConnectionState.Connected)
             return;
 
+        var started = false;
         await _connectionLock.WaitAsync(ct);
         try
         {
@@ -189,6 +213,7 @@ public sealed class SignalRStatusClient : IAsyncDisposable
             await _connection.StartAsync(ct);
             _logger.LogInformation("SignalR connected successfully");
             _lastMessageReceivedAtUtc = DateTime.UtcNow;
+            started = true;
         }
         catch (Exception ex)
         {
@@ -199,6 +224,9 @@ public sealed class SignalRStatusClient : IAsyncDisposable
         {
             _connectionLock.Release();
         }
+
+        if (started)
+            ConnectionStatusChanged?.Invoke("Connected");
     }
 
     private async Task TryRegisterScreenAsync(CancellationToken ct)
