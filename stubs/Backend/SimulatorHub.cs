@@ -11,7 +11,7 @@ public sealed class SimulatorHub(BackendStore store) : Hub
     /// <summary>The group of the bays registered for a space.</summary>
     public static string Group(string spaceId) => "space:" + spaceId.ToLowerInvariant();
 
-    /// <summary>Joins the space's group, answers SimulatorRegistered and a full booking sync; rejects a space it doesn't know.</summary>
+    /// <summary>Joins the space's group, answers SimulatorRegistered and a booking sync (from yesterday on); rejects a space it doesn't know.</summary>
     public async Task RegisterScreen(string courseId, string spaceId)
     {
         if (store.FindSpace(spaceId) == null || !string.Equals(courseId, store.FacilityId, StringComparison.OrdinalIgnoreCase))
@@ -23,7 +23,7 @@ public sealed class SimulatorHub(BackendStore store) : Hub
         Context.Items["spaceId"] = spaceId;
         await Groups.AddToGroupAsync(Context.ConnectionId, Group(spaceId));
         await Clients.Caller.SendAsync("SimulatorRegistered");
-        await Clients.Caller.SendAsync("AllBookingsSync", store.Bookings(spaceId, DateTime.UtcNow.Date, null, null));
+        await Clients.Caller.SendAsync("AllBookingsSync", store.Bookings(spaceId, DateTime.UtcNow.Date.AddDays(-1), null, null));
     }
 
     /// <summary>Judges the report as POST /api/simulator/status does; returns the ack and sends it as StatusAck.</summary>

@@ -36,17 +36,29 @@ public class SignalRServiceTests
     }
 
     [Fact]
-    public async Task Pushed_commands_and_projector_registration_reach_the_subscribers()
+    public async Task Pushed_commands_messages_pauses_and_projector_registration_reach_the_subscribers()
     {
         await using var bay = await Bay.ConnectAsync();
         var (backend, _, hub) = bay;
         var commands = new List<(string Name, object Data)>();
         var configured = new TaskCompletionSource<bool>();
         var registered = new TaskCompletionSource<object>();
+        var message = new TaskCompletionSource<DirectMessage>();
+        var pause = new TaskCompletionSource<ScreenPauseEvent>();
+        var apiPause = new TaskCompletionSource<ApiPauseMessage>();
         hub.OnCommandReceived += (name, data) => { lock (commands) commands.Add((name, data)); if (name == "Projector.Configure") configured.TrySetResult(true); };
         hub.OnProjectorAgentRegistered += payload => registered.TrySetResult(payload);
+        hub.OnDirectMessageReceived += m => message.TrySetResult(m);
+        hub.OnScreenPauseReceived += p => pause.TrySetResult(p);
+        hub.OnApiPauseReceived += p => apiPause.TrySetResult(p);
 
         await backend.ControlAsync("/control/command", new { name = "UnlockForMinutes", data = new { minutes = 30 } });
+        await backend.ControlAsync("/control/message", new { title = "Closing", content = "in 10 minutes" });
+        await backend.ControlAsync("/control/pause", new { isPaused = true, scheduleName = "Lunch", pauseEndsAt = DateTime.UtcNow.AddHours(1).ToString("o") });
+        await backend.ControlAsync("/control/api-pause", new { isPaused = true, reason = "Maintenance" });
+        Assert.Equal("in 10 minutes", (await TestBackend.WithinAsync(message)).Content);
+        Assert.Equal(Guid.Parse(TestBackend.Space), (await TestBackend.WithinAsync(pause)).SpaceId);
+        Assert.Equal("Maintenance", (await TestBackend.WithinAsync(apiPause)).Reason);
         Assert.True(await hub.InvokeHubAsync("ProjectorAgentHello", new Brinero.PjLink.ProjectorAgentHelloDto { SpaceId = TestBackend.Space }));
         await TestBackend.WithinAsync(configured);
 
