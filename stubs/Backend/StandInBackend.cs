@@ -179,12 +179,9 @@ public sealed class StandInBackend : IAsyncDisposable
             return Results.Ok();
         });
 
-        // The licence server never grants a licence here.
+        // The licence server refuses everything here: no licence, no keys.
         app.MapPost("/api/licenses/check", () => Results.Json(new { valid = false }));
-        app.MapGet("/api/licenses/keys", (HttpRequest request) =>
-            seed["adminKeys"]!.AsArray().Any(k => (string?)k == request.Headers["X-Admin-Key"].ToString())
-                ? Results.Json(new JsonArray())
-                : Results.Unauthorized());
+        app.MapGet("/api/licenses/keys", () => Results.Unauthorized());
 
         // Control endpoints for tries and tests (no token); changes are pushed to the bays.
         app.MapPost("/control/bookings", async (JsonObject body) =>

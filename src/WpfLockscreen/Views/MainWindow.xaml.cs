@@ -3,14 +3,14 @@ using System.Windows;
 using System.Windows.Input;
 using WpfLockscreen.Services;
 using WpfLockscreen.Services.Interfaces;
+using WpfLockscreen.ViewModels;
 
 namespace WpfLockscreen.Views;
 
 /// <summary>
 /// The full-screen lock window. Image ads come through the view model; video ads are played here,
-/// and the rotation, which waits before a video, moves on when the video ends. Its DataContext,
-/// the MainWindowViewModel, is set by whoever registers the window; the view reaches the view
-/// model only through bindings (PauseCommand through the code button's Tag).
+/// and the rotation, which waits before a video, moves on when the video ends. The view reaches
+/// its MainWindowViewModel only through bindings (PauseCommand through the code button's Tag).
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -22,9 +22,11 @@ public partial class MainWindow : Window
     /// </summary>
     public bool IsTopmostEnforcementSuspended { get; set; }
 
-    public MainWindow(IAdvertisementService advertisementService, IDialogService dialogService)
+    public MainWindow(MainWindowViewModel viewModel, IAdvertisementService advertisementService, IDialogService dialogService)
     {
         InitializeComponent();
+
+        DataContext = viewModel;
 
         _advertisementService = advertisementService;
         _dialogService = dialogService;
