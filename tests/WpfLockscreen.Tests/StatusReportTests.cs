@@ -114,7 +114,7 @@ public class StatusReportTests
         await firstInFlight.Task;
         var newer = reporter.Submit(reporter.Create(reporter.ReserveSequence(), false, true, "unlock"));
 
-        Assert.False(await older);
+        Assert.False(await older.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.True(await newer);
         Assert.False(await reporter.Submit(reporter.Create(1, true, false, "late")));
     }
