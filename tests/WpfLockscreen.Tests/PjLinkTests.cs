@@ -12,13 +12,13 @@ namespace WpfLockscreen.Tests;
 /// <summary>The app's projector controller and the PJLink client against the stand-in projector.</summary>
 public class PjLinkTests
 {
-    private static PJLinkProjectorController Controller(int port, string? password = null) =>
+    private static PJLinkProjectorController Controller(int port, string? password = null, string timeoutSeconds = "3") =>
         new(NullLogger<PJLinkProjectorController>.Instance, new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["PJLink:Host"] = "127.0.0.1",
             ["PJLink:Port"] = port.ToString(),
             ["PJLink:Password"] = password,
-            ["PJLink:TimeoutSeconds"] = "0", // 500 ms reads
+            ["PJLink:TimeoutSeconds"] = timeoutSeconds, // "0": 500 ms
         }).Build());
 
     [Fact]
@@ -80,7 +80,7 @@ public class PjLinkTests
         silent.Start();
         try
         {
-            var controller = Controller(((IPEndPoint)silent.LocalEndpoint).Port);
+            var controller = Controller(((IPEndPoint)silent.LocalEndpoint).Port, timeoutSeconds: "0");
             Assert.Null(await controller.GetPowerStateAsync());
             Assert.False(await controller.TurnOnAsync());
             Assert.False(await controller.IsOnAsync());

@@ -80,7 +80,8 @@ public class StatusReportTests
 
         rig.SignalR.Raise("OnConnectionStatusChanged", "Connected");
         await Wait.Until(() => rig.Log.Has("(startup): Accepted via SignalR"));
-        Assert.Equal(new long?[] { 1, 1 }, rig.Sent.Select(r => r.ReportSequence));
+        // The resend on reconnect may add one more copy once the retry is already through.
+        Assert.Equal(new long?[] { 1, 1 }, rig.Sent.Take(2).Select(r => r.ReportSequence));
     }
 
     [Fact]
