@@ -7,7 +7,8 @@ using WpfLockscreen.Services.Interfaces;
 namespace WpfLockscreen.Tests;
 
 /// <summary>The booking rules the lock decision rests on. BookingService keeps bookings/bookings.json
-/// beside the test assembly, so its tests stay in this one class.</summary>
+/// beside the test assembly, so every test that uses it is in the bookings.json collection.</summary>
+[Collection("bookings.json")]
 public class BookingTests
 {
     private static readonly DateTime T0 = new(2026, 1, 1, 10, 0, 0, DateTimeKind.Utc);
