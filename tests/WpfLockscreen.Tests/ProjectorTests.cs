@@ -103,11 +103,11 @@ public class ProjectorTests
 
     private static string S(JsonElement e, string name) => e.GetProperty(name).ValueKind == JsonValueKind.String ? e.GetProperty(name).GetString()! : "";
 
-    private static JObject Booking(int startsInMinutes, int minutes = 60) => new()
+    private static JObject Booking(int startsInMinutes) => new()
     {
         ["uuid"] = Guid.NewGuid().ToString(), ["state"] = "booked",
         ["startTime"] = DateTime.UtcNow.AddMinutes(startsInMinutes).ToString("o"),
-        ["endTime"] = DateTime.UtcNow.AddMinutes(startsInMinutes + minutes).ToString("o"),
+        ["endTime"] = DateTime.UtcNow.AddMinutes(startsInMinutes + 60).ToString("o"),
     };
 
     [Fact]
