@@ -23,7 +23,7 @@ public class ProjectorTests
     private sealed class Bay : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "projector-tests", Guid.NewGuid().ToString("N"));
-        public readonly FakeProjector Projector;
+        public FakeProjector Projector;
         public readonly IConfiguration Config;
         public Fake<IApiService>? Api;
         public readonly BookingService Bookings;
@@ -67,13 +67,14 @@ public class ProjectorTests
     /// <summary>A bay whose agent is connected to a fresh stand-in backend (the seed's projector pointed at this bay's stand-in projector) and configured by it.</summary>
     private sealed record ConnectedBay(TestBackend Backend, SignalRService Hub, Bay Bay, ProjectorAgentService Agent) : IAsyncDisposable
     {
-        public static async Task<ConnectedBay> StartAsync()
+        public static async Task<ConnectedBay> StartAsync(string? projectorPassword = null, string seedPassword = "")
         {
             var backend = await TestBackend.StartAsync();
             var api = await backend.LoggedInApiAsync();
             var hub = new SignalRService(api, backend.Config(), NullLogger<SignalRService>.Instance, NullLogger<SignalRStatusClient>.Instance);
-            var bay = new Bay(api, hub, extra => backend.Config(null, extra));
+            var bay = new Bay(api, hub, extra => backend.Config(null, extra), projectorPassword);
             backend.Server.Store.Seed["projector"]!["port"] = bay.Projector.Port;
+            backend.Server.Store.Seed["projector"]!["password"] = seedPassword;
             var agent = bay.Agent(hub);
             await agent.StartAsync();
             await hub.InitializeAsync();
@@ -143,6 +144,25 @@ public class ProjectorTests
         await Wait.Until(() => automation.ControlMode == BookingControlMode.NotRegistered);
         Assert.Equal(0, bay.Agent.ConfiguredProjectorCount);
         Assert.Empty(bay.Bay.Registrations().Load(null)!); // the next boot opens no connection either
+    }
+
+    [Fact]
+    public async Task A_fresh_configuration_retries_a_projector_that_refused_the_password()
+    {
+        await using var bay = await ConnectedBay.StartAsync("old", seedPassword: "s3cret");
+        await bay.HubMessageAsync("ProjectorStatus", s => S(s, "reachability") == "AuthenticationFailed"); // the breaker latches
+        var port = bay.Bay.Projector.Port;
+        bay.Bay.Projector.Dispose();
+        bay.Bay.Projector = FakeProjector.Start(port, "s3cret", TimeSpan.Zero); // the projector is put right
+
+        await bay.PostAsync("Projector.Power", new { commandId = "c1", on = true });
+        Assert.Equal("CircuitOpen", S(await bay.HubMessageAsync("ProjectorCommandResult", r => S(r, "commandId") == "c1"), "failureKind"));
+        var projector = bay.Backend.Server.Store.Seed["projector"]!.DeepClone();
+        projector["automationEnabled"] = false; // the same connection
+        await bay.PostAsync("Projector.Configure", new { projectors = new[] { projector } });
+        await Wait.Until(() => bay.Bay.Automation.ControlMode == BookingControlMode.Disabled);
+        await bay.PostAsync("Projector.Power", new { commandId = "c2", on = true });
+        await Wait.Until(() => bay.Bay.Projector.Power == 1);
     }
 
     [Fact]

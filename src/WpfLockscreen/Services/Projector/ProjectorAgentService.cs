@@ -614,6 +614,7 @@ public sealed class ProjectorAgentService : IProjectorAgentService, IAsyncDispos
                     if (existing.MatchesConnection(config))
                     {
                         existing.UpdateSettings(config);
+                        existing.ResetCircuit(); // fresh configuration: a projector known to be bad is worth another try
                         continue;
                     }
 
