@@ -25,6 +25,9 @@ public partial class App : Application
     private ServiceProvider? _services;
     private Microsoft.Extensions.Logging.ILogger? _logger;
 
+    /// <summary>The app's services, for windows that callers build with a parameterless constructor.</summary>
+    public static IServiceProvider Services => ((App)Current)._services!;
+
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
@@ -67,7 +70,8 @@ public partial class App : Application
         }
 
         var lifecycle = services.GetRequiredService<IApplicationLifecycleService>();
-        var localization = services.GetRequiredService<ILocalizationService>();
+        // Loads the English strings before the first window; MainWindowViewModel applies the settings' language.
+        services.GetRequiredService<ILocalizationService>();
         var windowManager = services.GetRequiredService<IWindowManager>();
         if (string.IsNullOrEmpty(configuration["ClubUserEmail"]) || string.IsNullOrEmpty(configuration["ClubUserPassword"])
             || string.IsNullOrEmpty(configuration["SimulatorId"]))
@@ -97,20 +101,26 @@ public partial class App : Application
             return;
         }
 
+        // The daily check, also when the gate passed through the licence window's Retry or the network wait.
+        await license.StartDailyLicenseCheckAsync();
+
         var api = services.GetRequiredService<IApiService>();
         if (!await api.LoginAsync())
         {
             _logger!.LogWarning("Login failed at start - the initializer retries");
         }
 
+        // The theme follows the start's SettingsUpdated (it carries the client id of the offline
+        // palette cache), so it is started before the settings load; then fetched for the start.
+        var theme = services.GetRequiredService<LockscreenThemeService>();
+        theme.Start();
         var appSettings = services.GetRequiredService<IAppSettingsService>();
         await appSettings.LoadSettingsAsync(configuration["SimulatorId"]);
-        localization.SetLanguage(appSettings.CurrentSettings.Language ?? "en-US");
+        await theme.RefreshAsync();
 
         MainWindow = services.GetRequiredService<MainWindow>();
 
         services.GetRequiredService<IWarningService>().Start();
-        services.GetRequiredService<LockscreenThemeService>().Start();
         await services.GetRequiredService<IProjectorAgentService>().StartAsync();
         services.GetRequiredService<IProjectorLockSyncService>().Start();
     }
@@ -183,8 +193,9 @@ public partial class App : Application
         {
             ConfigFile = Path.Combine(AppContext.BaseDirectory, "appsettings.json"),
             UserConfigFile = Path.Combine(dataRoot, "usersettings.json"),
-            SimulatorsFile = Path.Combine(dataRoot, "bookings", "Simulators.json"),
-            BookingsFile = Path.Combine(dataRoot, "bookings", "bookings.json"),
+            // The booking files lie where BookingService, ApplicationInitializer and ApiService look.
+            SimulatorsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bookings", "Simulators.json"),
+            BookingsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bookings", "bookings.json"),
             LogsDirectory = Path.Combine(dataRoot, "logs"),
             LicenseCacheFile = Path.Combine(dataRoot, "license.cache")
         };

@@ -1,10 +1,14 @@
 using System.Windows;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using WpfLockscreen.Services.Interfaces;
 
 namespace WpfLockscreen
 {
     /// <summary>
-    /// The download-settings window: its dialog result is true when the user asks for a settings
-    /// update, false when cancelled. The caller does the reload.
+    /// The download-settings window: "Update settings" downloads this simulator's settings and
+    /// simulator data; its dialog result is true once the settings came back, false when cancelled.
+    /// The caller then re-reads the local simulator data.
     /// </summary>
     public partial class SetingsUpdater : Window
     {
@@ -13,9 +17,24 @@ namespace WpfLockscreen
             InitializeComponent();
         }
 
-        private void UpdateButton_Click(object sender, RoutedEventArgs e)
+        private async void UpdateButton_Click(object sender, RoutedEventArgs e)
         {
-            DialogResult = true;
+            var services = App.Services;
+            IsEnabled = false;
+            var simulatorId = services.GetRequiredService<IConfiguration>()["SimulatorId"];
+            if (await services.GetRequiredService<IAppSettingsService>().RefreshSettingsAsync(simulatorId))
+            {
+                await services.GetRequiredService<IConfigurationService>().RefreshSimulatorDataFromApiAsync();
+                if (IsVisible) // not closed while downloading
+                {
+                    DialogResult = true;
+                }
+
+                return;
+            }
+
+            StatusText.Text = "The settings could not be downloaded. Check the connection and try again.";
+            IsEnabled = true;
         }
     }
 }

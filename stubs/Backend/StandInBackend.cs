@@ -1,6 +1,8 @@
 // Stand-in for the booking backend (the server that commands the bays): an ASP.NET Core app on
 // 127.0.0.1 serving just what the lock-screen client calls. The endpoint list is in README.md
 // ("Stand-ins"). Data lives in memory (BackendStore), seeded from backend-seed.json.
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
@@ -156,6 +158,13 @@ public sealed class StandInBackend : IAsyncDisposable
         {
             var theme = seed["theme"]!.DeepClone().AsObject();
             theme["clientId"] = id;
+            if (theme["palette"] is JsonObject palette)
+            {
+                // The palette's identity: a hash of its content, so a changed palette gets a new one.
+                palette.Remove("hash");
+                palette["hash"] = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(palette.ToJsonString())));
+            }
+
             return Results.Json(theme);
         });
 
@@ -211,6 +220,11 @@ public sealed class StandInBackend : IAsyncDisposable
             pause["timestamp"] = DateTime.UtcNow;
             await Bays((string?)pause["spaceId"]).SendAsync("ApiPause", pause);
             return Results.Json(pause);
+        });
+        app.MapPost("/control/theme", (JsonObject theme) =>
+        {
+            seed["theme"] = theme;
+            return Results.Ok();
         });
         app.MapPost("/control/command", async (JsonObject command) =>
         {

@@ -38,7 +38,7 @@ public class ApiServiceTests
         Assert.Equal(2000, (await api.FetchAppSettingsAsync(TestBackend.Space))!.BookingFetchLimit);
         Assert.Equal("/media/ad.png", (string?)(await api.FetchAdvertisementAsync())!["ads"]![0]!["downloadUrl"]);
         Assert.NotEmpty(await api.GetAuthenticatedHttpClient().GetByteArrayAsync(api.GetBaseUrl() + (string?)(await api.FetchLogoAsync())!["downloadUrl"]));
-        Assert.True((await api.FetchClientThemeAsync())!.IsDefault);
+        Assert.NotEmpty((await api.FetchClientThemeAsync())!.Palette.Hash);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net.Http.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
@@ -5,6 +6,7 @@ using Stubs.Backend;
 using WpfLockscreen.Models;
 using WpfLockscreen.Models.Events;
 using WpfLockscreen.Services;
+using WpfLockscreen.Services.Theming;
 
 namespace WpfLockscreen.Tests;
 
@@ -96,6 +98,44 @@ public class SignalRServiceTests
         (await http.DeleteAsync($"{backend.Url}/control/bookings/{uuid}")).EnsureSuccessStatusCode();
         await TestBackend.WithinAsync(removed);
         Assert.DoesNotContain(uuid, await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "bookings", "bookings.json")));
+    }
+
+    /// <summary>Keeps the palettes that the theme service hands on.</summary>
+    private sealed class PaletteSink : IThemeResourceSink
+    {
+        public ConcurrentQueue<ModePaletteDto> Applied { get; } = new();
+
+        public Task ApplyAsync(ModePaletteDto palette)
+        {
+            Applied.Enqueue(palette);
+            return Task.CompletedTask;
+        }
+    }
+
+    [Fact]
+    public async Task A_settings_refresh_and_a_RefreshTheme_push_bring_the_backend_theme_to_the_sink()
+    {
+        await using var bay = await Bay.ConnectAsync();
+        var (backend, api, hub) = bay;
+        var cache = Directory.CreateTempSubdirectory().FullName;
+        var settings = new AppSettingsService(api, backend.Config(), NullLogger<AppSettingsService>.Instance, Path.Combine(cache, "settings.json"));
+        var sink = new PaletteSink();
+        using var theme = new LockscreenThemeService(api, settings, hub, sink, backend.Config(), NullLogger<LockscreenThemeService>.Instance, cache);
+        theme.Start();
+        var updated = new TaskCompletionSource<AppSettings>();
+        settings.SettingsUpdated += (_, s) => updated.TrySetResult(s);
+
+        Assert.True(await settings.RefreshSettingsAsync(TestBackend.Space));
+        Assert.Equal(7, (await TestBackend.WithinAsync(updated)).ClientId);
+        await Wait.Until(() => sink.Applied.Count == 1);
+        Assert.Equal(("#2E8B57", "#0F1814"), (sink.Applied.Single().BrandPrimary, sink.Applied.Single().PageBackground));
+
+        var changed = backend.Server.Store.Seed["theme"]!.DeepClone();
+        changed["palette"]!["dark"]!["brandPrimary"] = "#123456";
+        await backend.ControlAsync("/control/theme", changed);
+        await backend.ControlAsync("/control/command", new { name = LockscreenThemeService.RefreshCommand, data = new { } });
+        await Wait.Until(() => sink.Applied.Count == 2);
+        Assert.Equal("#123456", sink.Applied.Last().BrandPrimary);
     }
 
     [Fact]

@@ -86,6 +86,9 @@ namespace WpfLockscreen.Services
 
                 foreach (TimeBasedWarning warning in settings.TimeBasedWarnings)
                 {
+                    if (!warning.ShouldShowOn(_configuration["FacilityId"], _configuration["SimulatorId"]))
+                        continue;
+
                     TimeSpan triggerTime = warning.GetTriggerTimeSpan();
                     string warningKey = $"{warning.TriggerTime}_{DateTime.Today:yyyyMMdd}";
 

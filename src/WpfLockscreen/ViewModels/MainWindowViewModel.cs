@@ -1197,7 +1197,7 @@ namespace WpfLockscreen.ViewModels
         }
 
         /// <summary>
-        /// Updates the current culture based on the language code from API
+        /// Updates the current culture and the UI strings based on the language code from API
         /// </summary>
         /// <param name="languageCode">Language code from API (e.g., "sv", "en", "no", "da", "fi")</param>
         private void UpdateCultureFromSettings(string languageCode)
@@ -1218,6 +1218,7 @@ namespace WpfLockscreen.ViewModels
                     // For any other code, use as-is if it's already a full culture code
                     _ => languageCode
                 };
+                _localizationService.SetLanguage(cultureCode);
 
                 var newCulture = new System.Globalization.CultureInfo(cultureCode);
                 if (_currentCulture.Name != newCulture.Name)

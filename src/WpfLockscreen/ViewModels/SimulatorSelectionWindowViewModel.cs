@@ -539,8 +539,7 @@ public partial class SimulatorSelectionWindowViewModel : ObservableObject
     {
         try
         {
-            // This resolves against the application base directory, not AppPaths, so it may point
-            // somewhere other than the config and cache files.
+            // The application base directory, where AppPaths also points the booking files.
             var bookingsFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bookings");
 
             foreach (var fileName in new[] { "bookings.json", "bookings2.json" })
