@@ -110,13 +110,11 @@ public partial class App : Application
             _logger!.LogWarning("Login failed at start - the initializer retries");
         }
 
-        // The theme follows the start's SettingsUpdated (it carries the client id of the offline
-        // palette cache), so it is started before the settings load; then fetched for the start.
-        var theme = services.GetRequiredService<LockscreenThemeService>();
-        theme.Start();
+        // Started before the settings load: the load always raises SettingsUpdated, which carries the
+        // client id of the offline palette cache and is the theme's fetch at start.
+        services.GetRequiredService<LockscreenThemeService>().Start();
         var appSettings = services.GetRequiredService<IAppSettingsService>();
         await appSettings.LoadSettingsAsync(configuration["SimulatorId"]);
-        await theme.RefreshAsync();
 
         MainWindow = services.GetRequiredService<MainWindow>();
 

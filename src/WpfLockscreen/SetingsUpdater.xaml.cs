@@ -1,5 +1,4 @@
 using System.Windows;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using WpfLockscreen.Services.Interfaces;
 
@@ -21,10 +20,10 @@ namespace WpfLockscreen
         {
             var services = App.Services;
             IsEnabled = false;
-            var simulatorId = services.GetRequiredService<IConfiguration>()["SimulatorId"];
-            if (await services.GetRequiredService<IAppSettingsService>().RefreshSettingsAsync(simulatorId))
+            var configuration = services.GetRequiredService<IConfigurationService>();
+            if (await services.GetRequiredService<IAppSettingsService>().RefreshSettingsAsync(configuration.GetConfigValue("SimulatorId")))
             {
-                await services.GetRequiredService<IConfigurationService>().RefreshSimulatorDataFromApiAsync();
+                await configuration.RefreshSimulatorDataFromApiAsync();
                 if (IsVisible) // not closed while downloading
                 {
                     DialogResult = true;
