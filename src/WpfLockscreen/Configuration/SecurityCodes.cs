@@ -8,4 +8,5 @@ public class SecurityCodes
     public string PauseCode { get; set; } = "1234";
     public string SettingsCode { get; set; } = "9999";
     public string LongPauseCode { get; set; } = "5555";
+    public string ShutdownCode { get; set; } = "9876";
 }

@@ -4,6 +4,7 @@
  * through the serializer.
  */
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace WpfLockscreen.Models;
 
@@ -35,9 +36,9 @@ public class TimeBasedWarningsConverter : JsonConverter<List<TimeBasedWarning>>
                 return embedded ?? [];
             }
 
-            // Real array
+            // Real array, read whole first so that a bad element leaves the reader after the array
             if (reader.TokenType == JsonToken.StartArray)
-                return serializer.Deserialize<List<TimeBasedWarning>>(reader) ?? [];
+                return JToken.Load(reader).ToObject<List<TimeBasedWarning>>(serializer) ?? [];
 
             // Fallback
             return [];

@@ -6,6 +6,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using WpfLockscreen.Configuration;
 using WpfLockscreen.Services.Interfaces;
@@ -134,9 +136,10 @@ public partial class FirstRunWindowViewModel : ObservableObject
             var previousEmail = (string?)jsonConfig["ClubUserEmail"];
             var clientChanged = !string.Equals(previousEmail, email, StringComparison.OrdinalIgnoreCase);
 
-            // Update credentials
+            // Update credentials; the password is kept DPAPI-encrypted for this Windows user (ApiService decrypts it)
             jsonConfig["ClubUserEmail"] = email;
-            jsonConfig["ClubUserPassword"] = password;
+            jsonConfig["ClubUserPassword"] = Convert.ToBase64String(
+                ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser));
 
             // A different client account invalidates the chosen simulator
             if (clientChanged)

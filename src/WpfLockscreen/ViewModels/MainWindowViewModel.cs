@@ -980,7 +980,7 @@ namespace WpfLockscreen.ViewModels
                 var windowEnd = currentBooking.EndTime.AddMinutes(2);
 
                 var adjacentBooking = bookings.FirstOrDefault(b =>
-                    b.Id != currentBooking.Id &&
+                    b.Id != currentBooking.Id && !b.IsCanceled &&
                     b.StartTime >= windowStart && b.StartTime <= windowEnd);
 
                 var hasBookingAfter = adjacentBooking != null;
@@ -2039,7 +2039,7 @@ namespace WpfLockscreen.ViewModels
                 {
                     await HandleManualUnlockAsync(TimeSpan.FromMinutes(90), "Manual unlock via long pause code for 90 minutes");
                 }
-                else if (code == "9876")
+                else if (code == _securityCodes.ShutdownCode)
                 {
                     await HandleShutdownAsync();
                 }
@@ -2189,7 +2189,7 @@ namespace WpfLockscreen.ViewModels
         {
             try
             {
-                _logger.LogInformation("Shutdown code (9876) entered - shutting down application");
+                _logger.LogInformation("Shutdown code entered - shutting down application");
 
                 // Send final status update with shutdown reason (wait max 2 seconds)
                 var shutdownStatusTask = _screenStatusService.SendLightweightStatusUpdateAsync(true, false, "Application shutdown initiated by user");
@@ -2762,7 +2762,8 @@ namespace WpfLockscreen.ViewModels
         {
             _logger.LogInformation("Handling unlock command: engaging manual control for {Duration} minutes", durationMinutes);
             
-            // Reset any existing manual control state first to ensure clean state
+            // Cancel a pending local pause-code timer and reset any existing manual control state first
+            await CancelManualUnlockTimerAsync();
             _projectorAutomation.ResetManualControl();
             
             // Engage manual control then unlock (turn on projector)

@@ -349,8 +349,8 @@ public partial class SimulatorSelectionWindowViewModel : ObservableObject
     }
 
     /// <summary>
-    /// If loading fails, IsSimulatorSelectionEnabled keeps its previous value, and
-    /// SelectedSimulator and IsSaveEnabled are not reset in either case.
+    /// If loading fails, the previous venue's bays and selection are cleared and Save is disabled,
+    /// so no bay of another venue can be saved.
     /// </summary>
     public void OnFacilitySelectionChanged()
     {
@@ -375,6 +375,10 @@ public partial class SimulatorSelectionWindowViewModel : ObservableObject
         {
             _logger.LogError(ex, "Failed to load simulators for facility: {FacilityName}", 
                 SelectedFacility?.Key);
+            IsSimulatorSelectionEnabled = false;
+            IsSaveEnabled = false;
+            Simulators.Clear();
+            SelectedSimulator = null;
             ShowStatus("Failed to load simulators for selected facility", "#DC2626");
         }
     }
@@ -388,8 +392,7 @@ public partial class SimulatorSelectionWindowViewModel : ObservableObject
         var simulatorsFilePath = _appPaths.SimulatorsFile;
         if (!File.Exists(simulatorsFilePath))
         {
-            // Thrown before the lists are cleared, so the previous venue's bays stay in place when
-            // the file is missing.
+            // Thrown before the lists are cleared; the caller clears them.
             throw new FileNotFoundException("Simulators file not found");
         }
 

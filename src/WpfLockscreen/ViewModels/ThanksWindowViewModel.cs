@@ -3,6 +3,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
+using WpfLockscreen.Configuration;
 using WpfLockscreen.Models;
 using WpfLockscreen.Models.Events;
 using WpfLockscreen.Services.Interfaces;
@@ -21,6 +22,7 @@ public partial class ThanksWindowViewModel : ObservableObject, IDisposable
     private readonly IAdvertisementService _advertisementService;
     private readonly IBookingService _bookingService;
     private readonly ISignalRService _signalRService;
+    private readonly SecurityCodes _securityCodes;
     private DispatcherTimer? _autoCloseTimer;
     private DispatcherTimer? _timeUpdateTimer;
     private int _showWindowTime;
@@ -57,7 +59,8 @@ public partial class ThanksWindowViewModel : ObservableObject, IDisposable
         IAppSettingsService appSettingsService,
         IAdvertisementService advertisementService,
         IBookingService bookingService,
-        ISignalRService signalRService)
+        ISignalRService signalRService,
+        SecurityCodes securityCodes)
     {
         _windowManager = windowManager;
         _configurationService = configurationService;
@@ -68,6 +71,7 @@ public partial class ThanksWindowViewModel : ObservableObject, IDisposable
         _advertisementService = advertisementService ?? throw new ArgumentNullException(nameof(advertisementService));
         _bookingService = bookingService ?? throw new ArgumentNullException(nameof(bookingService));
         _signalRService = signalRService ?? throw new ArgumentNullException(nameof(signalRService));
+        _securityCodes = securityCodes;
 
         _windowCreatedAt = DateTime.UtcNow; // Record creation time for booking change detection
 
@@ -296,7 +300,7 @@ public partial class ThanksWindowViewModel : ObservableObject, IDisposable
     [RelayCommand]
     public async Task HandlePauseApplicationAsync(string code)
     {
-        if (code == "1234")
+        if (code == _securityCodes.PauseCode)
         {
             _logger.LogInformation("Correct code entered. Pausing application");
             CloseWindow();
@@ -307,7 +311,7 @@ public partial class ThanksWindowViewModel : ObservableObject, IDisposable
     [RelayCommand]
     public async Task HandleShowSettingsAsync(string code)
     {
-        if (code == "9999")
+        if (code == _securityCodes.SettingsCode)
         {
             _logger.LogInformation("Settings code entered. Will show settings");
 

@@ -167,6 +167,8 @@ namespace WpfLockscreen.ViewModels
             }
         }
         
+        private int _warningsShown;
+
         private void OnWarningTriggered(object? sender, WpfLockscreen.Models.TimeBasedWarning warning)
         {
             // Marshal warning display back to UI thread since this event may fire from background thread
@@ -181,6 +183,7 @@ namespace WpfLockscreen.ViewModels
                 
                 hasActiveWarning = true;
                 OnPropertyChanged(nameof(HasActiveWarning));
+                var shown = ++_warningsShown;
                 
                 _logger.LogInformation("Displaying time-based warning: {Message} (Priority: {Priority}, Duration: {Duration}s)", 
                     warning.Message, warning.Priority, warning.DisplayDurationSeconds);
@@ -190,6 +193,8 @@ namespace WpfLockscreen.ViewModels
                 {
                     Application.Current.Dispatcher.Invoke(() =>
                     {
+                        // A newer warning keeps its own display time
+                        if (shown != _warningsShown) return;
                         hasActiveWarning = false;
                         OnPropertyChanged(nameof(HasActiveWarning));
                         _logger.LogDebug("Time-based warning auto-dismissed after {Duration}s", warning.DisplayDurationSeconds);

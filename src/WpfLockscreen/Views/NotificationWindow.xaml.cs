@@ -144,7 +144,7 @@ public partial class NotificationWindow : Window
         try
         {
             var arguments = $"/s /t {countdownSeconds} /c \"Facility closing - system shutdown\"";
-            Process.Start(new ProcessStartInfo
+            using var process = Process.Start(new ProcessStartInfo
             {
                 FileName = "shutdown.exe",
                 Arguments = arguments,
