@@ -9,9 +9,10 @@ namespace WpfLockscreen
     public class FileWatcher
     {
         private readonly FileSystemWatcher _fileWatcher;
+        private readonly FileSystemWatcher _simulatorsWatcher;
         private readonly DispatcherTimer _debounceTimer;
 
-        // Fires when the config file changes on disk
+        // Fires when the config or simulators file changes on disk
         public event Action FileChanged;
 
         public FileWatcher(string configFilePath, string simulatorsFilePath)
@@ -37,6 +38,17 @@ namespace WpfLockscreen
             _fileWatcher.Changed += (s, e) => _debounceTimer.Start();
 
             _fileWatcher.EnableRaisingEvents = true;
+
+            _simulatorsWatcher = new FileSystemWatcher
+            {
+                Path = Path.GetDirectoryName(simulatorsFilePath),
+                Filter = Path.GetFileName(simulatorsFilePath),
+                NotifyFilter = NotifyFilters.LastWrite
+            };
+
+            _simulatorsWatcher.Changed += (s, e) => _debounceTimer.Start();
+
+            _simulatorsWatcher.EnableRaisingEvents = true;
         }
     }
 }

@@ -91,6 +91,62 @@ public class BookingTests
         Assert.Null(await service.GetCurrentBookingAsync());
     }
 
+    private static string[] Ids(string file) =>
+        JArray.Parse(File.ReadAllText(file)).Select(t => (string)t["uuid"]!).OrderBy(id => id).ToArray();
+
+    [Fact]
+    public async Task A_pushed_booking_on_a_half_written_file_keeps_the_other_bookings()
+    {
+        var file = Path.Combine(AppContext.BaseDirectory, "bookings", "bookings.json");
+        var (api, apiFake) = Fake<IApiService>.Create();
+        apiFake.On["IsInternetAvailable"] = _ => true;
+        var (signalR, hub) = Fake<ISignalRService>.Create();
+        var service = new BookingService(NullLogger<BookingService>.Instance, api,
+            new DataService(NullLogger<DataService>.Instance), signalR);
+        Serve(apiFake, Wire("a", TimeSpan.FromHours(1), TimeSpan.FromHours(2), "Ann"),
+            Wire("b", TimeSpan.FromHours(3), TimeSpan.FromHours(4), "Bob"));
+        await service.UpdateBookingsAsync();
+        var text = File.ReadAllText(file);
+        File.WriteAllText(file, text[..(text.Length / 2)]); // caught mid-write
+        var changed = 0;
+        service.BookingChanged += (_, _) => changed++;
+
+        hub.Raise("OnNewBookingReceived", B("c", 0, 60));
+
+        await Wait.Until(() => changed == 1);
+        Assert.Equal(new[] { "a", "b", "c" }, Ids(file));
+    }
+
+    [Fact]
+    public async Task A_booking_pushed_while_an_api_update_saves_is_not_lost()
+    {
+        var file = Path.Combine(AppContext.BaseDirectory, "bookings", "bookings.json");
+        var (api, apiFake) = Fake<IApiService>.Create();
+        apiFake.On["IsInternetAvailable"] = _ => true;
+        var (signalR, hub) = Fake<ISignalRService>.Create();
+        var (data, dataFake) = Fake<IDataService>.Create();
+        var real = new DataService(NullLogger<DataService>.Instance);
+        var saving = new TaskCompletionSource();
+        dataFake.On["SaveBookingsAsync"] = a => Task.Run(async () =>
+        {
+            await saving.Task;
+            await real.SaveBookingsAsync((JArray)a[0]!, (string)a[1]!, (bool)a[2]!);
+        });
+        var service = new BookingService(NullLogger<BookingService>.Instance, api, data, signalR);
+        Serve(apiFake, Wire("a", TimeSpan.FromHours(1), TimeSpan.FromHours(2), "Ann"));
+        var changed = 0;
+        service.BookingChanged += (_, _) => Interlocked.Increment(ref changed);
+
+        var update = service.UpdateBookingsAsync(); // fetched before "n" was booked, now saving
+        hub.Raise("OnNewBookingReceived", B("n", 0, 60));
+        await Task.Delay(200);
+        saving.SetResult();
+        await update;
+
+        await Wait.Until(() => Volatile.Read(ref changed) == 2);
+        Assert.Equal(new[] { "a", "n" }, Ids(file));
+    }
+
     [Fact]
     public void Merge_joins_back_to_back_bookings_of_one_player_only()
     {

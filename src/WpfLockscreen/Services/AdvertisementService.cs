@@ -529,8 +529,10 @@ namespace WpfLockscreen.Services
                                     }
                                     else
                                     {
-                                        // Corrupt cache file — drop it so the next refresh re-downloads.
+                                        // Corrupt cache file — drop it so the next refresh re-downloads,
+                                        // and skip this slide.
                                         TryDeleteCacheFile(localPath);
+                                        continue;
                                     }
                                 }
                             }
@@ -999,6 +1001,7 @@ namespace WpfLockscreen.Services
                     {
                         _logger.LogInformation("✅ Fallback SVG logo loaded successfully - Size: {Width}x{Height}",
                             svgImage.PixelWidth, svgImage.PixelHeight);
+                        _currentLogo = svgImage;
                         LogoChanged?.Invoke(this, EventArgs.Empty);
                         return svgImage;
                     }
@@ -1017,6 +1020,7 @@ namespace WpfLockscreen.Services
                 _logger.LogInformation("✅ Fallback logo loaded successfully - Size: {Width}x{Height}",
                     logoImage.PixelWidth, logoImage.PixelHeight);
 
+                _currentLogo = logoImage;
                 LogoChanged?.Invoke(this, EventArgs.Empty);
 
                 return logoImage;

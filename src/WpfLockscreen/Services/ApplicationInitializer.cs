@@ -325,10 +325,15 @@ namespace WpfLockscreen.Services
                     await _configService.UpdateSimulatorConfigAsync();
                     _logger.LogInformation("Simulators refreshed successfully");
                 }
+                else
+                {
+                    throw new InvalidOperationException("No simulators received from the API");
+                }
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Failed to refresh simulators (non-critical)");
+                _logger.LogError(ex, "Failed to refresh simulators");
+                throw;
             }
         }
 

@@ -310,8 +310,9 @@ namespace WpfLockscreen.Services
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "Error reading bookings from file");
-                return [];
+                // An unreadable or half-written file is not an empty list: keep the last known bookings
+                _logger.LogError(ex, "Error reading bookings from file - using the cached bookings");
+                return _cachedBookings.ToList();
             }
         }
 
@@ -486,13 +487,22 @@ namespace WpfLockscreen.Services
                         oldBookings.Count);
                 }
 
-                // Save to file with UTC time
-                await _dataService.SaveBookingsAsync(bookings, _bookingFilePath, true);
+                // Save to file with UTC time, under the lock the SignalR handlers hold for the same file
+                List<Booking> newBookings;
+                await _fileLock.WaitAsync();
+                try
+                {
+                    await _dataService.SaveBookingsAsync(bookings, _bookingFilePath, true);
 
-                // Force reload from file by invalidating the last write time
-                _lastFileWriteTimeUtc = DateTime.MinValue;
+                    // Force reload from file by invalidating the last write time
+                    _lastFileWriteTimeUtc = DateTime.MinValue;
 
-                var newBookings = await LoadBookingsFromFileAsync();
+                    newBookings = await LoadBookingsFromFileAsync();
+                }
+                finally
+                {
+                    _fileLock.Release();
+                }
 
                 // Check if bookings have changed
                 if (!BookingsEqual(oldBookings, newBookings))

@@ -67,7 +67,7 @@ public class ColorResourceService : IColorResourceService
             var xamlContent = await File.ReadAllTextAsync(_colorResourcesXamlPath);
             var updatedXaml = UpdateColorInXaml(xamlContent, key, hexValue);
 
-            if (updatedXaml == xamlContent)
+            if (updatedXaml == xamlContent && !Regex.IsMatch(xamlContent, $@"<Color\s+x:Key=""{key}"">{hexValue}</Color>"))
             {
                 _logger.LogWarning("Color key not found in XAML: {Key}", key);
                 return false;
@@ -221,7 +221,7 @@ public class ColorResourceService : IColorResourceService
         JsonDocument.Parse(jsonContent);
         
         // Replace the value via string replacement on key/value pairs
-        var pattern = $@"(""key"":\s*""{key}""[\s\S]*?""value"":\s*"")#[0-9A-Fa-f]{{6}}("")";
+        var pattern = $@"(""key"":\s*""{key}""[^{{}}]*?""value"":\s*"")#[0-9A-Fa-f]{{6}}("")";
         var replacement = $@"$1{hexValue}$2";
         var updatedJson = Regex.Replace(jsonContent, pattern, replacement);
         

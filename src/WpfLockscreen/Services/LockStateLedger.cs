@@ -51,9 +51,10 @@ namespace WpfLockscreen.Services
             {
                 if (_isLocked == locked) return;
                 _isLocked = locked;
-            }
 
-            Changed?.Invoke(this, new LockTransition(locked, string.IsNullOrWhiteSpace(reason) ? "unspecified" : reason, DateTime.UtcNow));
+                // Raised inside the lock, so listeners see the edges in the order they were recorded
+                Changed?.Invoke(this, new LockTransition(locked, string.IsNullOrWhiteSpace(reason) ? "unspecified" : reason, DateTime.UtcNow));
+            }
         }
     }
 }

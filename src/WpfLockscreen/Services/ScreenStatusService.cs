@@ -107,7 +107,9 @@ namespace WpfLockscreen.Services
                     _logger.LogWarning("[STATUS-REPORT] Heartbeat found reported locked={Reported} but window is locked={Confirmed} - reporting the window",
                         reported?.IsLocked, isLocked);
 
-                    _ = ReportAsync(_reporter.ReserveSequence(), isLocked, null, "heartbeat reconcile");
+                    // The state is read again after the sequence is reserved, so a lock transition
+                    // in between cannot leave its older state under the newer sequence.
+                    _ = ReportAsync(_reporter.ReserveSequence(), _windowManager.IsLocked, null, "heartbeat reconcile");
                     return;
                 }
 

@@ -116,7 +116,7 @@ namespace WpfLockscreen.Services
 
                 if (currentTime.Hours == 0 && currentTime.Minutes < 1)
                 {
-                    _triggeredWarnings.Clear();
+                    _triggeredWarnings.RemoveWhere(key => !key.EndsWith($"_{DateTime.Today:yyyyMMdd}"));
                     _logger.LogInformation("Reset triggered warnings for new day");
                 }
             }
