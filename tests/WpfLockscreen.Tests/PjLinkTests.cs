@@ -74,6 +74,36 @@ public class PjLinkTests
     }
 
     [Fact]
+    public async Task Callers_queued_for_a_slow_projector_are_not_counted_as_unreachable()
+    {
+        var slow = new TcpListener(IPAddress.Loopback, 0); // healthy, but takes 400 ms to answer
+        slow.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var tcp = await slow.AcceptTcpClientAsync();
+                var stream = tcp.GetStream();
+                await stream.WriteAsync("PJLINK 0\r"u8.ToArray());
+                await stream.ReadAsync(new byte[64]);
+                await Task.Delay(400);
+                await stream.WriteAsync("%1POWR=0\r"u8.ToArray());
+            }
+        });
+        try
+        {
+            using var client = new PjLinkClient(new PjLinkClientOptions { Host = "127.0.0.1", Port = ((IPEndPoint)slow.LocalEndpoint).Port, ConnectTimeoutMs = 500, CommandTimeoutMs = 1000 });
+            var results = await Task.WhenAll(Enumerable.Range(0, 6).Select(_ => client.SendAsync(PjLinkCommand.QueryPower())));
+            Assert.All(results, result => Assert.True(result.Success, result.Message));
+            Assert.False(client.IsCircuitOpen);
+        }
+        finally
+        {
+            slow.Stop();
+        }
+    }
+
+    [Fact]
     public async Task A_projector_that_never_answers_reads_as_unknown_and_off()
     {
         var silent = new TcpListener(IPAddress.Loopback, 0); // accepts the connection, never greets

@@ -113,19 +113,20 @@ public sealed class PjLinkClient : IDisposable
             }
         }
 
-        // A worst-case bound on the whole session. Without it, waiting for the
-        // endpoint gate behind a hung session would be unbounded.
+        // A worst-case bound on the whole session. It starts once the endpoint
+        // gate is ours, so time spent queued behind another session is not
+        // charged to this one as a transport failure.
         var budgetMs = this._options.ConnectTimeoutMs + (commands.Count * this._options.CommandTimeoutMs);
 
         using var budget = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        budget.CancelAfter(budgetMs);
 
-        // Bounded by the budget itself, so it cannot wait forever.
+        // Bounded by the budgets of the sessions ahead, so it cannot wait forever.
         var acquired = false;
         try
         {
-            await this._session.WaitAsync(budget.Token).ConfigureAwait(false);
+            await this._session.WaitAsync(ct).ConfigureAwait(false);
             acquired = true;
+            budget.CancelAfter(budgetMs);
             return await this.RunSessionAsync(commands, budget.Token, ct).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
