@@ -172,6 +172,7 @@ public class PJLinkProjectorController : IProjectorController, System.IDisposabl
     {
         if (!this.IsEnabled)
         {
+            this.WarnIfUnconfigured();
             this._logger.LogDebug("PJLink disabled - simulating successful turn ON");
             this.SetCachedState(PjLinkPowerState.On);
             return System.Threading.Tasks.Task.FromResult(true);
@@ -190,6 +191,7 @@ public class PJLinkProjectorController : IProjectorController, System.IDisposabl
     {
         if (!this.IsEnabled)
         {
+            this.WarnIfUnconfigured();
             this._logger.LogDebug("PJLink disabled - simulating successful turn OFF");
             this.SetCachedState(PjLinkPowerState.Standby);
             return System.Threading.Tasks.Task.FromResult(true);
@@ -210,6 +212,7 @@ public class PJLinkProjectorController : IProjectorController, System.IDisposabl
         {
             // No real projector configured - trust the cached state rather than reporting
             // placeholder-host config errors into the UI on every poll.
+            this.WarnIfUnconfigured();
             var cached = this.LastKnownState;
             this._logger.LogDebug("PJLink disabled - using cached state: {State}", cached ? "ON" : "OFF");
             return cached;
@@ -227,6 +230,7 @@ public class PJLinkProjectorController : IProjectorController, System.IDisposabl
     {
         if (!this.IsEnabled)
         {
+            this.WarnIfUnconfigured();
             lock (this._stateLock)
             {
                 return System.Threading.Tasks.Task.FromResult(this._lastStateUpdateTicks < 0 ? (PjLinkPowerState?)null : this._lastPowerState);

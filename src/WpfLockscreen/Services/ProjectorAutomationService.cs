@@ -494,6 +494,9 @@ public sealed class ProjectorAutomationService : IProjectorAutomationService, ID
 
     private async void OnAutoOffElapsed(object? state)
     {
+        DateTime? expiresAt;
+        lock (_lock) expiresAt = _manualControlExpiresAt;
+        var superseded = false;
         try
         {
             _logger.LogInformation("Auto-off timer elapsed. Turning projector off and clearing manual control.");
@@ -505,6 +508,9 @@ public sealed class ProjectorAutomationService : IProjectorAutomationService, ID
 
             lock (_lock)
             {
+                // A manual unlock started while the lamp was switching off owns a new window and timer.
+                superseded = _manualControlExpiresAt != expiresAt;
+                if (superseded) return;
                 _manualControl = false;
                 _manualControlExpiresAt = null;
             }
@@ -526,7 +532,7 @@ public sealed class ProjectorAutomationService : IProjectorAutomationService, ID
         }
         finally
         {
-            StopAutoOffTimer();
+            if (!superseded) StopAutoOffTimer();
         }
     }
 

@@ -596,6 +596,12 @@ public sealed class ProjectorAgentService : IProjectorAgentService, IAsyncDispos
         await _sessionsLock.WaitAsync().ConfigureAwait(false);
         try
         {
+            if (fromCache && _configurationReceived)
+            {
+                // The server answered while the restore waited for the lock; its view stands.
+                return;
+            }
+
             HashSet<string> keep = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (ProjectorConfigDto config in incoming)
@@ -683,10 +689,11 @@ public sealed class ProjectorAgentService : IProjectorAgentService, IAsyncDispos
             _sessionsLock.Release();
         }
 
-        // The server has said this bay has nothing to power from, so the next boot must not
-        // reopen a connection on the strength of the old answer. Saving an empty list - not
-        // clearing - keeps "no snapshot" and "no projector" separate.
-        _registrations.Save(SpaceId, Array.Empty<ProjectorConfigDto>());
+        // The server has taken these projectors from this bay, so the next boot must not
+        // reopen their connections on the strength of the old answer; the rest stay cached.
+        // Saving an empty list when none remain - not clearing - keeps "no snapshot" and
+        // "no projector" separate.
+        _registrations.Save(SpaceId, _registrations.Load(null)?.Where(p => _sessions.ContainsKey(p.ProjectorId)).ToList() ?? new List<ProjectorConfigDto>());
 
         ApplyPowerSink();
     }

@@ -879,7 +879,6 @@ internal sealed class ProjectorSession : IAsyncDisposable
     {
         // Fail anything still queued (e.g. a middleware SetPower awaiting a projector) so it doesn't hang on shutdown.
         DropPendingCommands();
-        DropPendingCommands();
 
         try
         {
@@ -895,6 +894,7 @@ internal sealed class ProjectorSession : IAsyncDisposable
         }
         finally
         {
+            DropPendingCommands(); // and anything queued while the worker was finishing
             _client.Dispose();
             _cts.Dispose();
             _wakeup.Dispose();
