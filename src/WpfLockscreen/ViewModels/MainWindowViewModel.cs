@@ -636,11 +636,13 @@ namespace WpfLockscreen.ViewModels
                         // Booking is active again: the schedule-change warning is withdrawn
                         _logger.LogInformation("Booking {BookingId} is active - schedule-change warning withdrawn",
                             displayedBooking.Id);
-                        if (isTimerWindowVisible && endingSoon == null)
-                        {
-                            _windowManager.CloseTimerWindow();
-                            isTimerWindowVisible = false;
-                        }
+                    }
+
+                    // Active and no longer ending soon (e.g. extended): the countdown closes
+                    if (isTimerWindowVisible && endingSoon == null)
+                    {
+                        _windowManager.CloseTimerWindow();
+                        isTimerWindowVisible = false;
                     }
 
                     _sessionTracker.Observe(displayedBooking);
