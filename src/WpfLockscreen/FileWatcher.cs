@@ -28,27 +28,24 @@ namespace WpfLockscreen
                 });
             };
 
-            _fileWatcher = new FileSystemWatcher
+            _fileWatcher = Watch(configFilePath);
+            _simulatorsWatcher = Watch(simulatorsFilePath);
+        }
+
+        // Both files feed the same debounce timer
+        private FileSystemWatcher Watch(string filePath)
+        {
+            var watcher = new FileSystemWatcher
             {
-                Path = Path.GetDirectoryName(configFilePath),
-                Filter = Path.GetFileName(configFilePath),
+                Path = Path.GetDirectoryName(filePath),
+                Filter = Path.GetFileName(filePath),
                 NotifyFilter = NotifyFilters.LastWrite
             };
 
-            _fileWatcher.Changed += (s, e) => _debounceTimer.Start();
+            watcher.Changed += (s, e) => _debounceTimer.Start();
 
-            _fileWatcher.EnableRaisingEvents = true;
-
-            _simulatorsWatcher = new FileSystemWatcher
-            {
-                Path = Path.GetDirectoryName(simulatorsFilePath),
-                Filter = Path.GetFileName(simulatorsFilePath),
-                NotifyFilter = NotifyFilters.LastWrite
-            };
-
-            _simulatorsWatcher.Changed += (s, e) => _debounceTimer.Start();
-
-            _simulatorsWatcher.EnableRaisingEvents = true;
+            watcher.EnableRaisingEvents = true;
+            return watcher;
         }
     }
 }

@@ -33,13 +33,14 @@ public class BookingTests
         FullName = player ?? string.Empty, Email = player == null ? string.Empty : player + "@example.org",
     };
 
-    private static (BookingService Service, Fake<IApiService> Api) Service()
+    private static (BookingService Service, Fake<IApiService> Api, Fake<ISignalRService> Hub) Service(IDataService? data = null)
     {
         var (api, fake) = Fake<IApiService>.Create();
         fake.On["IsInternetAvailable"] = _ => true;
+        var (signalR, hub) = Fake<ISignalRService>.Create();
         var service = new BookingService(NullLogger<BookingService>.Instance, api,
-            new DataService(NullLogger<DataService>.Instance), Fake<ISignalRService>.Create().Object);
-        return (service, fake);
+            data ?? new DataService(NullLogger<DataService>.Instance), signalR);
+        return (service, fake, hub);
     }
 
     private static void Serve(Fake<IApiService> api, params JObject[] bookings) =>
@@ -49,7 +50,7 @@ public class BookingTests
     public async Task Fetched_bookings_are_saved_and_give_current_next_and_ending_soon()
     {
         var file = Path.Combine(AppContext.BaseDirectory, "bookings", "bookings.json");
-        var (service, api) = Service();
+        var (service, api, _) = Service();
         Serve(api,
             Wire("now", TimeSpan.FromMinutes(-30), TimeSpan.FromMinutes(3), "Ann"),
             Wire("later", TimeSpan.FromHours(1), TimeSpan.FromHours(2), "Bob"),
@@ -70,7 +71,7 @@ public class BookingTests
     [Fact]
     public async Task A_failed_fetch_keeps_the_bookings_and_a_confirmed_empty_list_clears_them()
     {
-        var (service, api) = Service();
+        var (service, api, _) = Service();
         Serve(api, Wire("now", TimeSpan.FromMinutes(-5), TimeSpan.FromMinutes(55), "Ann"));
         await service.UpdateBookingsAsync();
 
@@ -98,11 +99,7 @@ public class BookingTests
     public async Task A_pushed_booking_on_a_half_written_file_keeps_the_other_bookings()
     {
         var file = Path.Combine(AppContext.BaseDirectory, "bookings", "bookings.json");
-        var (api, apiFake) = Fake<IApiService>.Create();
-        apiFake.On["IsInternetAvailable"] = _ => true;
-        var (signalR, hub) = Fake<ISignalRService>.Create();
-        var service = new BookingService(NullLogger<BookingService>.Instance, api,
-            new DataService(NullLogger<DataService>.Instance), signalR);
+        var (service, apiFake, hub) = Service();
         Serve(apiFake, Wire("a", TimeSpan.FromHours(1), TimeSpan.FromHours(2), "Ann"),
             Wire("b", TimeSpan.FromHours(3), TimeSpan.FromHours(4), "Bob"));
         await service.UpdateBookingsAsync();
@@ -121,9 +118,6 @@ public class BookingTests
     public async Task A_booking_pushed_while_an_api_update_saves_is_not_lost()
     {
         var file = Path.Combine(AppContext.BaseDirectory, "bookings", "bookings.json");
-        var (api, apiFake) = Fake<IApiService>.Create();
-        apiFake.On["IsInternetAvailable"] = _ => true;
-        var (signalR, hub) = Fake<ISignalRService>.Create();
         var (data, dataFake) = Fake<IDataService>.Create();
         var real = new DataService(NullLogger<DataService>.Instance);
         var saving = new TaskCompletionSource();
@@ -132,7 +126,7 @@ public class BookingTests
             await saving.Task;
             await real.SaveBookingsAsync((JArray)a[0]!, (string)a[1]!, (bool)a[2]!);
         });
-        var service = new BookingService(NullLogger<BookingService>.Instance, api, data, signalR);
+        var (service, apiFake, hub) = Service(data);
         Serve(apiFake, Wire("a", TimeSpan.FromHours(1), TimeSpan.FromHours(2), "Ann"));
         var changed = 0;
         service.BookingChanged += (_, _) => Interlocked.Increment(ref changed);
