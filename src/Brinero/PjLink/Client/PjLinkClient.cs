@@ -28,7 +28,7 @@ public sealed class PjLinkClient : IDisposable
 
     private readonly PjLinkClientOptions _options;
     private readonly ILogger? _logger;
-    private readonly SemaphoreSlim _session;
+    private readonly SemaphoreSlim _endpointGate;
 
     private readonly object _breakerLock = new();
     private int _consecutiveFailures;
@@ -44,7 +44,7 @@ public sealed class PjLinkClient : IDisposable
         this._options = (options ?? throw new ArgumentNullException(nameof(options))).Clone();
         this._options.Validate();
         this._logger = logger;
-        this._session = EndpointGates.GetOrAdd(this._options.Endpoint, _ => new SemaphoreSlim(1, 1));
+        this._endpointGate = EndpointGates.GetOrAdd(this._options.Endpoint, _ => new SemaphoreSlim(1, 1));
     }
 
     public string Endpoint => this._options.Endpoint;
@@ -124,7 +124,7 @@ public sealed class PjLinkClient : IDisposable
         var acquired = false;
         try
         {
-            await this._session.WaitAsync(ct).ConfigureAwait(false);
+            await this._endpointGate.WaitAsync(ct).ConfigureAwait(false);
             acquired = true;
             budget.CancelAfter(budgetMs);
             return await this.RunSessionAsync(commands, budget.Token, ct).ConfigureAwait(false);
@@ -142,7 +142,7 @@ public sealed class PjLinkClient : IDisposable
         {
             if (acquired)
             {
-                this._session.Release();
+                this._endpointGate.Release();
             }
         }
     }
