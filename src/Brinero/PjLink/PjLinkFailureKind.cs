@@ -13,7 +13,7 @@ public enum PjLinkFailureKind
     /// <summary>No failure; Success is true.</summary>
     None,
 
-    /// <summary>The projector understood and refused the command (ERR1).</summary>
+    /// <summary>The projector understood and refused the command (ERR1, or ERR2 for an out-of-range parameter).</summary>
     Rejected,
 
     /// <summary>The projector could not act right now: warm-up or cool-down in
@@ -21,7 +21,7 @@ public enum PjLinkFailureKind
     ProjectorBusy,
 
     /// <summary>A projector-reported failure: lamp, fan, temperature, cover, filter
-    /// or other device trouble (ERR2). Not retryable, and deliberately distinct
+    /// or other device trouble (ERR4). Not retryable, and deliberately distinct
     /// from an operational timeout so the circuit breaker and operators see it.</summary>
     ProjectorError,
 

@@ -39,7 +39,7 @@ public enum PjLinkGreetingKind
     /// <summary>
     /// No greeting was received before the read timeout elapsed. This is not
     /// one of the three valid spontaneous greetings, so the transport treats it
-    /// as passive mode.
+    /// as an unreachable projector.
     /// </summary>
     None,
 }

@@ -8,7 +8,7 @@ public enum PjLinkResponseKind
     /// <summary>`name=OK`: the command was acknowledged with no value.</summary>
     Ok,
 
-    /// <summary>`name=value`: a read command's result, in Data.</summary>
+    /// <summary>`name=value`: a read command's result, in Value.</summary>
     Value,
 
     /// <summary>`name=ERRn`: the projector reported an error.</summary>
