@@ -508,7 +508,7 @@ public sealed class PjLinkClient : IDisposable
             this._latchReason = reason;
             this._breakerOpenedTicks = Environment.TickCount64;
             this._logger?.LogError(
-                "PJLink breaker latched open for {Endpoint}: {Reason}. It stays closed until the server pushes fresh configuration for this projector.",
+                "PJLink breaker latched open for {Endpoint}: {Reason}. It stays open until the server pushes fresh configuration for this projector.",
                 this._options.Endpoint,
                 reason);
         }
