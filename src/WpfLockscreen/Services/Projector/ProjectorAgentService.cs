@@ -164,7 +164,7 @@ public sealed class ProjectorAgentService : IProjectorAgentService, IAsyncDispos
             int raw;
             return int.TryParse(_configuration["ProjectorAgent:PowerSettleMs"], out raw) && raw > 0
                 ? raw
-                : 45000;
+                : ProjectorSession.DefaultPowerSettleMs;
         }
     }
 
@@ -269,7 +269,7 @@ public sealed class ProjectorAgentService : IProjectorAgentService, IAsyncDispos
         ProjectorAgentHelloDto hello = new ProjectorAgentHelloDto
         {
             SpaceId = spaceId,
-            ProtocolVersion = 1,
+            ProtocolVersion = ProjectorProtocol.CurrentVersion,
             AgentVersion = AgentVersion,
             Capabilities = new[] { "pjlink.power", "pjlink.lamp", "pjlink.input", "pjlink.mute", "pjlink.sha256" },
         };
@@ -280,7 +280,7 @@ public sealed class ProjectorAgentService : IProjectorAgentService, IAsyncDispos
         {
             _logger.LogInformation(
                 "ProjectorAgentHello sent for space {SpaceId} (protocol v{Version}, agent {AgentVersion})",
-                spaceId, 1, AgentVersion);
+                spaceId, ProjectorProtocol.CurrentVersion, AgentVersion);
         }
         else
         {
@@ -341,7 +341,7 @@ public sealed class ProjectorAgentService : IProjectorAgentService, IAsyncDispos
                 _logger.LogError(
                     "Projector agent protocol v{Ours} is too old for this server (it expects v{Theirs}). " +
                     "Projector control stays with the local booking logic until this app is updated.",
-                    1, outcome.ProtocolVersion);
+                    ProjectorProtocol.CurrentVersion, outcome.ProtocolVersion);
                 _ = Task.Run(() => ClearSessionsAsync("protocol too old"));
                 break;
         }
@@ -352,7 +352,7 @@ public sealed class ProjectorAgentService : IProjectorAgentService, IAsyncDispos
         ProjectorAgentRegisteredDto result = new ProjectorAgentRegisteredDto
         {
             Outcome = ProjectorAgentRegistrationOutcome.Registered,
-            ProtocolVersion = 1,
+            ProtocolVersion = ProjectorProtocol.CurrentVersion,
         };
 
         JObject? root = ProjectorPayload.AsObject(payload);
