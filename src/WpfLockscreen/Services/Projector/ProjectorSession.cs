@@ -724,7 +724,7 @@ internal sealed class ProjectorSession : IAsyncDisposable
 
         var sets = new List<PjLinkCommand>();
 
-        if (dto.Audio as bool? is { } audio && dto.Video as bool? is { } video && audio == video)
+        if (dto.Audio is { } audio && dto.Video is { } video && audio == video)
         {
             sets.Add(PjLinkCommand.SetMute(PjLinkMuteTarget.AudioVideo, audio, cls));
         }
