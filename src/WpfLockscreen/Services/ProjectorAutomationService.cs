@@ -232,11 +232,11 @@ public sealed class ProjectorAutomationService : IProjectorAutomationService, ID
     /// <returns>True when the command went out and was accepted; false when refused or failed.</returns>
     private async Task<bool> CommandAsync(bool on, string reason, bool enforceFloor, CancellationToken ct)
     {
-        if (enforceFloor && _journal.IsWithinFloor(_settings.MinStateChange, DateTime.UtcNow, out var sinceLast))
+        if (enforceFloor && _journal.IsWithinFloor(_settings.MinStateChange, DateTime.UtcNow, out var remaining))
         {
             _logger.LogInformation(
                 "Projector {Target} refused ({Reason}) - the lamp changed state {Ago:F0}s ago and the anti-cycling floor has {Remaining:F0}s left",
-                on ? "ON" : "OFF", reason, sinceLast.TotalSeconds, (_settings.MinStateChange - sinceLast).TotalSeconds);
+                on ? "ON" : "OFF", reason, remaining.TotalSeconds, (_settings.MinStateChange - remaining).TotalSeconds);
             return false;
         }
 
@@ -295,9 +295,7 @@ public sealed class ProjectorAutomationService : IProjectorAutomationService, ID
         var sink = _powerSink;
         if (sink is { CanCommandProjector: true })
         {
-            var viaSink = on
-                ? await sink.TrySetPowerAsync(on: true, ct).ConfigureAwait(false)
-                : await sink.TrySetPowerAsync(on: false, ct).ConfigureAwait(false);
+            var viaSink = await sink.TrySetPowerAsync(on, ct).ConfigureAwait(false);
 
             if (viaSink is { } result) return result;
 
