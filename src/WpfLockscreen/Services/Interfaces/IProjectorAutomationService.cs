@@ -47,8 +47,8 @@ public interface IProjectorAutomationService
     // ---- Lock-state integration ------------------------------------------
 
     /// <summary>
-    /// React to a lock-state transition: locked -> EnsureOn, unlocked ->
-    /// EnsureOff, subject to manual-control supersession.
+    /// React to a lock-state transition: unlocked -> on, locked -> off
+    /// unless a booking is near, subject to manual-control supersession.
     /// </summary>
     System.Threading.Tasks.Task ApplyLockStateAsync(
         bool locked,
@@ -92,7 +92,7 @@ public interface IProjectorAutomationService
     /// Attach a sink that handles power on/off. Must be called before
     /// first use.
     /// </summary>
-    void AttachPowerSink(IProjectorPowerSink sink);
+    void AttachPowerSink(IProjectorPowerSink? sink);
 
     // ---- Manual control timing surface -----------------------------------
 
