@@ -11,9 +11,9 @@ public enum DesiredProjectorState
     /// </summary>
     Hold,
 
-    /// <summary>The lock screen is up: the projector must be on.</summary>
+    /// <summary>The screen is released, or a booking is running or about to start: the projector must be on.</summary>
     On,
 
-    /// <summary>A session is running: the projector must be off.</summary>
+    /// <summary>The screen is locked and no booking is near: the projector must be off.</summary>
     Off,
 }
