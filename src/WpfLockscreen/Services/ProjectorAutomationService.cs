@@ -236,7 +236,7 @@ public sealed class ProjectorAutomationService : IProjectorAutomationService, ID
         {
             _logger.LogInformation(
                 "Projector {Target} refused ({Reason}) - the lamp changed state {Ago:F0}s ago and the anti-cycling floor has {Remaining:F0}s left",
-                on ? "ON" : "OFF", reason, remaining.TotalSeconds, (_settings.MinStateChange - remaining).TotalSeconds);
+                on ? "ON" : "OFF", reason, (_settings.MinStateChange - remaining).TotalSeconds, remaining.TotalSeconds);
             return false;
         }
 
