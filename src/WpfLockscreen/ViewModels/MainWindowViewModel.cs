@@ -627,7 +627,7 @@ namespace WpfLockscreen.ViewModels
                 var isThanksWindowVisible = _windowManager.IsThanksWindowVisible;
 
                 var displayedBooking = current ?? endingSoon;
-                var sessionGap = new SessionGap(default(SessionGapKind), null, null, null, null, TimeSpan.Zero);
+                var sessionGap = new SessionGap(SessionGapKind.None, null, null, null, null, TimeSpan.Zero);
 
                 if (displayedBooking != null)
                 {
@@ -660,7 +660,7 @@ namespace WpfLockscreen.ViewModels
 
                 var signalRConnected = _signalRService.IsConnected;
                 var internetAvailable = _apiService.IsInternetAvailable();
-                var bookingJustEnded = sessionGap.Kind == SessionGapKind.Ended & signalRConnected & internetAvailable;
+                var bookingJustEnded = sessionGap.Kind == SessionGapKind.Ended && signalRConnected && internetAvailable;
 
                 if (sessionGap.Kind == SessionGapKind.DataUnavailable)
                 {
@@ -677,7 +677,7 @@ namespace WpfLockscreen.ViewModels
 
                 // Early-skip: idle with the lock screen visible and nothing changed since last time
                 if ((current == null && upcoming == null && endingSoon == null)
-                    & isMainWindowVisible && !isManualControlActive
+                    && isMainWindowVisible && !isManualControlActive
                     && _lastKnownIdleState)
                 {
                     return;
