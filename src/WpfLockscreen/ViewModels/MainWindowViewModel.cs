@@ -210,7 +210,6 @@ namespace WpfLockscreen.ViewModels
                 var openingHour = ParseHour(settings?.OpeningTime, DefaultOpeningHour);
                 var closingHour = ParseHour(settings?.ClosingTime, DefaultClosingHour);
                 var showNames = settings?.ShowBookingNames ?? true; // when off, names are replaced by a generic "booked" label
-                const int rowsToShow = ScheduleRowsToShow;
 
                 var dayStart = displayNow.Date.AddHours(openingHour);
                 var closeTime = displayNow.Date.AddHours(closingHour);
@@ -226,7 +225,7 @@ namespace WpfLockscreen.ViewModels
                 var slots = new List<ScheduleSlot>();
                 var cursor = windowStart;
 
-                while (cursor < closeTime && slots.Count < rowsToShow)
+                while (cursor < closeTime && slots.Count < ScheduleRowsToShow)
                 {
                     var slotEnd = cursor.AddHours(1);
                     // The first non-cancelled booking overlapping this hour
@@ -1110,12 +1109,10 @@ namespace WpfLockscreen.ViewModels
             {
                 try
                 {
-                    var ad = await _advertisementService.GetCurrentAdvertisementAsync();
-                    CurrentAdvertisement = ad;
+                    CurrentAdvertisement = await _advertisementService.GetCurrentAdvertisementAsync();
                     
                     // Update blurred background too - fetch from API endpoint
-                    var blurredBg = await _advertisementService.GetCurrentAdvertisementBlurredAsync();
-                    CurrentAdvertisementBlurred = blurredBg;
+                    CurrentAdvertisementBlurred = await _advertisementService.GetCurrentAdvertisementBlurredAsync();
                 }
                 catch (Exception ex)
                 {
@@ -1130,8 +1127,7 @@ namespace WpfLockscreen.ViewModels
             {
                 try
                 {
-                    var logo = await _advertisementService.GetCurrentLogoAsync();
-                    CurrentLogo = logo;
+                    CurrentLogo = await _advertisementService.GetCurrentLogoAsync();
                 }
                 catch (Exception ex)
                 {
@@ -1307,16 +1303,13 @@ namespace WpfLockscreen.ViewModels
                 }
 
                 // Load the initial advertisement
-                var ad = await _advertisementService.GetCurrentAdvertisementAsync();
-                CurrentAdvertisement = ad;
+                CurrentAdvertisement = await _advertisementService.GetCurrentAdvertisementAsync();
                 
                 // Load blurred background from API endpoint
-                var blurredBg = await _advertisementService.GetCurrentAdvertisementBlurredAsync();
-                CurrentAdvertisementBlurred = blurredBg;
+                CurrentAdvertisementBlurred = await _advertisementService.GetCurrentAdvertisementBlurredAsync();
                 
                 // Load the initial logo
-                var logo = await _advertisementService.GetCurrentLogoAsync();
-                CurrentLogo = logo;
+                CurrentLogo = await _advertisementService.GetCurrentLogoAsync();
 
                 await SendStatusUpdateAsync("Application initialized");
             }
