@@ -311,7 +311,7 @@ namespace WpfLockscreen.ViewModels
             if (string.IsNullOrWhiteSpace(value))
                 return fallback;
             var hourPart = value.Trim().Split(':')[0];
-            if (int.TryParse(hourPart, out var hour) && hour >= 0 && hour <= DefaultClosingHour)
+            if (int.TryParse(hourPart, out var hour) && hour >= 0 && hour <= 23)
                 return hour;
             return fallback;
         }
