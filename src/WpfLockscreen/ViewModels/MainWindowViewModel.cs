@@ -210,7 +210,6 @@ namespace WpfLockscreen.ViewModels
                 var openingHour = ParseHour(settings?.OpeningTime, DefaultOpeningHour);
                 var closingHour = ParseHour(settings?.ClosingTime, DefaultClosingHour);
                 var showNames = settings?.ShowBookingNames ?? true; // when off, names are replaced by a generic "booked" label
-                const int rowsToShow = ScheduleRowsToShow;
 
                 var dayStart = displayNow.Date.AddHours(openingHour);
                 var closeTime = displayNow.Date.AddHours(closingHour);
@@ -226,7 +225,7 @@ namespace WpfLockscreen.ViewModels
                 var slots = new List<ScheduleSlot>();
                 var cursor = windowStart;
 
-                while (cursor < closeTime && slots.Count < rowsToShow)
+                while (cursor < closeTime && slots.Count < ScheduleRowsToShow)
                 {
                     var slotEnd = cursor.AddHours(1);
                     // The first non-cancelled booking overlapping this hour
@@ -312,7 +311,7 @@ namespace WpfLockscreen.ViewModels
             if (string.IsNullOrWhiteSpace(value))
                 return fallback;
             var hourPart = value.Trim().Split(':')[0];
-            if (int.TryParse(hourPart, out var hour) && hour >= 0 && hour <= DefaultClosingHour)
+            if (int.TryParse(hourPart, out var hour) && hour >= 0 && hour <= 23)
                 return hour;
             return fallback;
         }
@@ -627,7 +626,7 @@ namespace WpfLockscreen.ViewModels
                 var isThanksWindowVisible = _windowManager.IsThanksWindowVisible;
 
                 var displayedBooking = current ?? endingSoon;
-                var sessionGap = new SessionGap(default(SessionGapKind), null, null, null, null, TimeSpan.Zero);
+                var sessionGap = new SessionGap(SessionGapKind.None, null, null, null, null, TimeSpan.Zero);
 
                 if (displayedBooking != null)
                 {
@@ -660,7 +659,7 @@ namespace WpfLockscreen.ViewModels
 
                 var signalRConnected = _signalRService.IsConnected;
                 var internetAvailable = _apiService.IsInternetAvailable();
-                var bookingJustEnded = sessionGap.Kind == SessionGapKind.Ended & signalRConnected & internetAvailable;
+                var bookingJustEnded = sessionGap.Kind == SessionGapKind.Ended && signalRConnected && internetAvailable;
 
                 if (sessionGap.Kind == SessionGapKind.DataUnavailable)
                 {
@@ -677,7 +676,7 @@ namespace WpfLockscreen.ViewModels
 
                 // Early-skip: idle with the lock screen visible and nothing changed since last time
                 if ((current == null && upcoming == null && endingSoon == null)
-                    & isMainWindowVisible && !isManualControlActive
+                    && isMainWindowVisible && !isManualControlActive
                     && _lastKnownIdleState)
                 {
                     return;
@@ -1110,12 +1109,10 @@ namespace WpfLockscreen.ViewModels
             {
                 try
                 {
-                    var ad = await _advertisementService.GetCurrentAdvertisementAsync();
-                    CurrentAdvertisement = ad;
+                    CurrentAdvertisement = await _advertisementService.GetCurrentAdvertisementAsync();
                     
                     // Update blurred background too - fetch from API endpoint
-                    var blurredBg = await _advertisementService.GetCurrentAdvertisementBlurredAsync();
-                    CurrentAdvertisementBlurred = blurredBg;
+                    CurrentAdvertisementBlurred = await _advertisementService.GetCurrentAdvertisementBlurredAsync();
                 }
                 catch (Exception ex)
                 {
@@ -1130,8 +1127,7 @@ namespace WpfLockscreen.ViewModels
             {
                 try
                 {
-                    var logo = await _advertisementService.GetCurrentLogoAsync();
-                    CurrentLogo = logo;
+                    CurrentLogo = await _advertisementService.GetCurrentLogoAsync();
                 }
                 catch (Exception ex)
                 {
@@ -1307,16 +1303,13 @@ namespace WpfLockscreen.ViewModels
                 }
 
                 // Load the initial advertisement
-                var ad = await _advertisementService.GetCurrentAdvertisementAsync();
-                CurrentAdvertisement = ad;
+                CurrentAdvertisement = await _advertisementService.GetCurrentAdvertisementAsync();
                 
                 // Load blurred background from API endpoint
-                var blurredBg = await _advertisementService.GetCurrentAdvertisementBlurredAsync();
-                CurrentAdvertisementBlurred = blurredBg;
+                CurrentAdvertisementBlurred = await _advertisementService.GetCurrentAdvertisementBlurredAsync();
                 
                 // Load the initial logo
-                var logo = await _advertisementService.GetCurrentLogoAsync();
-                CurrentLogo = logo;
+                CurrentLogo = await _advertisementService.GetCurrentLogoAsync();
 
                 await SendStatusUpdateAsync("Application initialized");
             }
