@@ -167,10 +167,10 @@ public partial class ThanksWindowViewModel : ObservableObject, IDisposable
             {
                 // Only close thanks window if booking started AFTER ThanksWindow was created
                 // This prevents closing immediately if booking data is slightly stale
-                var isRecentlyCreated = booking.StartTime >= _windowCreatedAt.AddMinutes(-1); // Allow 1 minute buffer
+                var startedAfterWindowCreated = booking.StartTime >= _windowCreatedAt.AddMinutes(-1); // Allow 1 minute buffer
                 var isFutureBooking = booking.StartTime > DateTime.UtcNow;
 
-                if (isRecentlyCreated || isFutureBooking)
+                if (startedAfterWindowCreated || isFutureBooking)
                 {
                     _logger.LogInformation("NEW booking detected while ThanksWindow is shown. Booking: {BookingId} by {FullName}, StartTime: {StartTime}, WindowCreatedAt: {WindowCreatedAt}. Closing ThanksWindow.",
                         booking.Id, booking.FullName, booking.StartTime.ToLocalTime(), _windowCreatedAt.ToLocalTime());
@@ -253,8 +253,7 @@ public partial class ThanksWindowViewModel : ObservableObject, IDisposable
             // Get updated simulator name
             SimulatorName = _configurationService.SimulatorName;
 
-            var logo = await _advertisementService.GetCurrentLogoAsync();
-            CurrentLogo = logo;
+            CurrentLogo = await _advertisementService.GetCurrentLogoAsync();
         }
         catch (Exception ex)
         {
