@@ -278,8 +278,7 @@ namespace WpfLockscreen.ViewModels
                 int currentMinute = (int)Math.Ceiling(_timeRemaining.TotalMinutes);
                 
                 // Only update if the displayed minute has changed to avoid unnecessary UI updates
-                string currentText = TimerText;
-                int.TryParse(currentText.Split(' ')[0], out int displayedMinute);
+                int.TryParse(TimerText.Split(' ')[0], out int displayedMinute);
                 
                 if (displayedMinute != currentMinute)
                 {
