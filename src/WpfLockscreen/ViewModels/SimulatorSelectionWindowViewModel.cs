@@ -170,7 +170,7 @@ public partial class SimulatorSelectionWindowViewModel : ObservableObject
             // Convert the API response to the legacy format for storage and processing
             var simulatorsData = ConvertToLegacyFormat(response);
             
-            _logger.LogDebug("Converted simulators data: {Data}", simulatorsData.ToString(Newtonsoft.Json.Formatting.None));
+            _logger.LogDebug("Converted simulators data: {Data}", simulatorsData.ToString(Formatting.None));
             
             // Save the simulators data to local file
             await SaveSimulatorsToFileAsync(simulatorsData);
@@ -194,7 +194,7 @@ public partial class SimulatorSelectionWindowViewModel : ObservableObject
     /// "North" with uuid u1 and space "Bay 1" with uuid s1 becomes {"North": {"uuid": "u1",
     /// "facilityName": ..., "displayId": ..., "spaces": {"Bay 1": "s1"}}}.
     /// </summary>
-    private JObject ConvertToLegacyFormat(Models.ApiResponses.SimulatorsResponse response)
+    private JObject ConvertToLegacyFormat(SimulatorsResponse response)
     {
         var legacyFormat = new JObject();
         
@@ -251,7 +251,7 @@ public partial class SimulatorSelectionWindowViewModel : ObservableObject
                 Directory.CreateDirectory(directory);
             }
             
-            var jsonContent = simulatorsData.ToString(Newtonsoft.Json.Formatting.Indented);
+            var jsonContent = simulatorsData.ToString(Formatting.Indented);
             // Replaces the entire file, so venues missing from the latest answer disappear from
             // the cache.
             await File.WriteAllTextAsync(simulatorsFilePath, jsonContent);
