@@ -132,7 +132,7 @@ public static class SimulatorBrandingResolver
                 var sponsor = sponsorMatch.Groups[2].Value.Trim();
 
                 // Detect system from rawName (not from the parenthesized sponsor).
-                var raw = rawName!.ToLowerInvariant();
+                var raw = rawName.ToLowerInvariant();
                 isTrackman = raw.Contains("trackman");
                 isForesight = raw.Contains("foresight");
 
