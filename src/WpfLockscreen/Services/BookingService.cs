@@ -6,10 +6,7 @@ using WpfLockscreen.Services.Interfaces;
 using System.Globalization;
 using System.IO;
 using System.Threading;
-using WpfLockscreen.Models;
 using WpfLockscreen.Models.Events;
-using WpfLockscreen.Services.Interfaces;
-using static System.TimeZoneInfo;
 
 namespace WpfLockscreen.Services
 {
