@@ -83,8 +83,8 @@ public sealed class ActiveSessionTracker
             return new SessionGap(SessionGapKind.Ended, id, end, null, null, TimeSpan.Zero);
         }
 
-        var explicitlyCancelled = _explicitlyWithdrawnId == id;
-        if (!listIsConfirmed && !explicitlyCancelled)
+        var explicitlyWithdrawn = _explicitlyWithdrawnId == id;
+        if (!listIsConfirmed && !explicitlyWithdrawn)
         {
             return new SessionGap(SessionGapKind.DataUnavailable, id, _endUtc, null, null, TimeSpan.Zero);
         }
