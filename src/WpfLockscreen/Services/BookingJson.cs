@@ -50,8 +50,8 @@ internal static class BookingJson
         }
         else
         {
-            var fn = (string?)player["fullName"];
-            fullName = !string.IsNullOrEmpty(fn) ? fn : firstName;
+            var playerFullName = (string?)player["fullName"];
+            fullName = !string.IsNullOrEmpty(playerFullName) ? playerFullName : firstName;
         }
 
         var email = ((string?)player["email"] ?? string.Empty).Trim();
