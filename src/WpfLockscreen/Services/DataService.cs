@@ -34,7 +34,7 @@ public class DataService : IDataService
             // Convert new format to legacy format for compatibility
             var legacyFormat = ConvertToLegacyFormat(simulatorsResponse);
 
-            var json = legacyFormat.ToString(Newtonsoft.Json.Formatting.Indented);
+            var json = legacyFormat.ToString(Formatting.Indented);
             await File.WriteAllTextAsync(filePath, json);
             _logger.LogInformation("Simulators successfully saved to {FilePath} ({Count} simulators, {Spaces} spaces)",
                 filePath, simulatorsResponse.SimulatorCount, simulatorsResponse.TotalSpaces);
