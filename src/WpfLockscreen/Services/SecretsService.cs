@@ -61,8 +61,7 @@ namespace WpfLockscreen.Services
 
         public bool ValidateRequiredSecrets()
         {
-            var status = GetValidationStatus();
-            return status.IsValid;
+            return GetValidationStatus().IsValid;
         }
 
         public SecretValidationResult GetValidationStatus()
