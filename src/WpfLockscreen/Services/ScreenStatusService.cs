@@ -195,7 +195,7 @@ namespace WpfLockscreen.Services
         /// successful two-way exchange, so the server has definitively judged the report
         /// (stale, or not from the session owner) and retrying elsewhere cannot help.
         /// </summary>
-        private async Task<ReportResult> SendReportAsync(LockReport report, System.Threading.CancellationToken cancellationToken)
+        private async Task<ReportResult> SendReportAsync(LockReport report, CancellationToken cancellationToken)
         {
             var request = BuildStatusRequest(report);
             if (request == null)
