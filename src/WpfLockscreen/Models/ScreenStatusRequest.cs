@@ -84,7 +84,7 @@ namespace WpfLockscreen.Models
         /// </summary>
         public DateTime Timestamp { get; set; }
 
-        // Phase A status-ack contract. Each lifecycle event generates a fresh session_id,
+        // Status-ack contract. Each lifecycle event generates a fresh session_id,
         // monotonic_seq, and capture timestamp. The server stamps its receive time and
         // echoes the envelope back; if the echo doesn't match, the client treats the
         // report as un-acked and retries through the durable outbox.
@@ -101,7 +101,7 @@ namespace WpfLockscreen.Models
     }
 
     /// <summary>
-    /// Response body from POST /api/screens/status. Phase A: the client reads
+    /// Response body from POST /api/screens/status. The client reads
     /// this back so it can mark a report as cleanly delivered rather than
     /// treating any 200 with an empty body as equally successful.
     ///
@@ -153,11 +153,11 @@ namespace WpfLockscreen.Models
             {
                 // The as-cast turns valid JSON that is not an object, such as an array or a bare
                 // number, into null, which falls back to Legacy on the next line.
-                var obj = Newtonsoft.Json.Linq.JToken.Parse(json) as Newtonsoft.Json.Linq.JObject;
-                if (obj == null) return Legacy();
+                var jObject = Newtonsoft.Json.Linq.JToken.Parse(json) as Newtonsoft.Json.Linq.JObject;
+                if (jObject == null) return Legacy();
                 // ToObject sets only the keys present, so missing fields keep the class defaults;
                 // a null result also falls back to Legacy.
-                return obj.ToObject<StatusReportAck>() ?? Legacy();
+                return jObject.ToObject<StatusReportAck>() ?? Legacy();
             }
             catch (Newtonsoft.Json.JsonException)
             {
