@@ -29,7 +29,7 @@ public interface IScreenPauseService
     }
 
     /// <summary>End time of the active pause, or null if no pause is active.</summary>
-    System.Nullable<System.DateTime> PauseEndsAt {
+    System.DateTime? PauseEndsAt {
         get;
     }
 
@@ -42,7 +42,7 @@ public interface IScreenPauseService
     /// Fetches the current pause status for the given space.
     /// </summary>
     System.Threading.Tasks.Task<ScreenPauseStatus?>
-        CheckPauseStatusAsync(System.Nullable<System.Guid> spaceId = null,
+        CheckPauseStatusAsync(System.Guid? spaceId = null,
         System.Threading.CancellationToken cancellationToken = default);
 
     /// <summary>
