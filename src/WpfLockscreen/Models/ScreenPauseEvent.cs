@@ -2,7 +2,6 @@
  * Pause state with the fields of ScreenPauseStatus minus CourseId, and without JSON name mappings.
  */
 using System;
-using System.Runtime.InteropServices;
 using Newtonsoft.Json;
 
 namespace WpfLockscreen.Models
