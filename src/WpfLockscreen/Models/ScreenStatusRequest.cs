@@ -14,7 +14,7 @@ namespace WpfLockscreen.Models
 {
     /// <summary>
     /// Model for screen status reporting to Fundamentals Click.
-    /// Sent to POST /api/screens/status.
+    /// Sent to POST /api/simulator/status.
     ///
     /// The full diagnostic shape is available via /api/screens/status/diagnostic
     /// (DiagnosticStatusRequest), which has all the same base fields plus booking details.
@@ -101,7 +101,7 @@ namespace WpfLockscreen.Models
     }
 
     /// <summary>
-    /// Response body from POST /api/screens/status. The client reads
+    /// Response body from POST /api/simulator/status. The client reads
     /// this back so it can mark a report as cleanly delivered rather than
     /// treating any 200 with an empty body as equally successful.
     ///
