@@ -79,12 +79,12 @@ namespace WpfLockscreen.Services
                     var quotedPath = $"\"{_executablePath}\"";
                     key.SetValue(AppName, quotedPath);
                     
-                    _logger.LogInformation("? Auto-start enabled via registry. Path: {ExecutablePath}", _executablePath);
+                    _logger.LogInformation("Auto-start enabled via registry. Path: {ExecutablePath}", _executablePath);
                 }
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "? Failed to enable auto-start in registry");
+                _logger.LogError(ex, "Failed to enable auto-start in registry");
                 throw;
             }
         }
@@ -107,7 +107,7 @@ namespace WpfLockscreen.Services
                     if (key.GetValue(AppName) != null)
                     {
                         key.DeleteValue(AppName, false);
-                        _logger.LogInformation("? Auto-start disabled - registry entry removed");
+                        _logger.LogInformation("Auto-start disabled - registry entry removed");
                     }
                     else
                     {
@@ -117,7 +117,7 @@ namespace WpfLockscreen.Services
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "? Failed to disable auto-start in registry");
+                _logger.LogError(ex, "Failed to disable auto-start in registry");
                 throw;
             }
         }

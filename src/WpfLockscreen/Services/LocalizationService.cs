@@ -75,7 +75,7 @@ namespace WpfLockscreen.Services
 
                 _currentLanguage = languageCode;
 
-                _logger.LogInformation("? Language changed successfully to {LanguageCode}", languageCode);
+                _logger.LogInformation("Language changed successfully to {LanguageCode}", languageCode);
             }
             catch (Exception ex)
             {

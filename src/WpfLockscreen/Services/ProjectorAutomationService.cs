@@ -398,7 +398,7 @@ public sealed class ProjectorAutomationService : IProjectorAutomationService, ID
         // The window starts regardless of what the projector does. The manual-control timer
         // above owns this window, and the auto-off path switches the lamp off and raises
         // TurnedOff when it expires.
-        _logger.LogInformation("?? Manual control activated for {Duration} minutes - preventing automatic window state changes", durationMinutes);
+        _logger.LogInformation("Manual control activated for {Duration} minutes - preventing automatic window state changes", durationMinutes);
 
         if (!ProjectorAvailable)
         {

@@ -405,7 +405,7 @@ internal class SignalRRetryPolicy(ILogger logger) : IRetryPolicy
             : TimeSpan.FromMinutes(5); // Max 5 minutes between retries for WPF app
 
         _logger.LogInformation(
-            "?? [SIGNALR] Retry attempt {Attempt} scheduled in {Delay}s",
+            "[SIGNALR] Retry attempt {Attempt} scheduled in {Delay}s",
             retryContext.PreviousRetryCount + 1,
             delay.TotalSeconds);
 

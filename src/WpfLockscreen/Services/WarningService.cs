@@ -102,7 +102,7 @@ namespace WpfLockscreen.Services
                     {
                         _triggeredWarnings.Add(warningKey);
 
-                        _logger.LogWarning("?? TRIGGERING WARNING at {TriggerTime}: {Message} (Priority: {Priority}, Action: {Action})",
+                        _logger.LogWarning("TRIGGERING WARNING at {TriggerTime}: {Message} (Priority: {Priority}, Action: {Action})",
                                           warning.TriggerTime, warning.Message, warning.Priority, warning.Action ?? "None");
 
                         Application.Current.Dispatcher.Invoke(() =>
@@ -134,17 +134,17 @@ namespace WpfLockscreen.Services
                 var window = new NotificationWindow(viewModel, _serviceProvider.GetRequiredService<ILogger<NotificationWindow>>(), _apiService);
 
                 viewModel.Initialize(warning);
-                _logger.LogInformation("? ViewModel initialized - Message: '{Message}', Priority: '{Priority}'",
+                _logger.LogInformation("ViewModel initialized - Message: '{Message}', Priority: '{Priority}'",
                     viewModel.Message, viewModel.Priority);
 
-                _logger.LogInformation("? Window created with ViewModel - showing now");
+                _logger.LogInformation("Window created with ViewModel - showing now");
 
                 window.Show();
-                _logger.LogInformation("? Notification window displayed for warning: {Message}", warning.Message);
+                _logger.LogInformation("Notification window displayed for warning: {Message}", warning.Message);
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "? Failed to show notification window");
+                _logger.LogError(ex, "Failed to show notification window");
             }
         }
 
@@ -166,7 +166,7 @@ namespace WpfLockscreen.Services
                     _shownDirectMessageIds.Add(directMessage.MessageId);
                 }
 
-                _logger.LogInformation("?? Direct message received - MessageId: {MessageId}, Title: '{Title}', Priority: {Priority}, HasMedia: {HasMedia}",
+                _logger.LogInformation("Direct message received - MessageId: {MessageId}, Title: '{Title}', Priority: {Priority}, HasMedia: {HasMedia}",
                     directMessage.MessageId, directMessage.Title, directMessage.Priority, directMessage.HasMedia);
 
                 // Get full media URL
@@ -175,7 +175,7 @@ namespace WpfLockscreen.Services
                 {
                     var baseUrl = _apiService.GetBaseUrl();
                     fullMediaUrl = directMessage.GetFullMediaUrl(baseUrl);
-                    _logger.LogInformation("?? Media URL: {MediaUrl}", fullMediaUrl);
+                    _logger.LogInformation("Media URL: {MediaUrl}", fullMediaUrl);
                 }
 
                 // Show notification window on UI thread
@@ -189,13 +189,13 @@ namespace WpfLockscreen.Services
 
                         viewModel.Initialize(directMessage, fullMediaUrl);
 
-                        _logger.LogInformation("? Direct message ViewModel initialized");
+                        _logger.LogInformation("Direct message ViewModel initialized");
                         window.Show();
-                        _logger.LogInformation("? Direct message notification window displayed");
+                        _logger.LogInformation("Direct message notification window displayed");
                     }
                     catch (Exception ex)
                     {
-                        _logger.LogError(ex, "? Failed to show direct message notification window");
+                        _logger.LogError(ex, "Failed to show direct message notification window");
                     }
                 });
 
@@ -205,7 +205,7 @@ namespace WpfLockscreen.Services
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "? Error handling direct message");
+                _logger.LogError(ex, "Error handling direct message");
             }
         }
 

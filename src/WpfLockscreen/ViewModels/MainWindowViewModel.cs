@@ -343,7 +343,7 @@ namespace WpfLockscreen.ViewModels
             _signalRService.OnBookingUpdated += OnBookingUpdatedFromSignalR;
             _signalRService.OnBookingDeleted += OnBookingDeletedFromSignalR;
             _signalRService.OnConnectionStatusChanged += OnSignalRConnectionStatusChanged;
-            _logger.LogInformation("?? ViewModel subscribed to SignalR real-time booking events (add, update, delete)");
+            _logger.LogInformation("ViewModel subscribed to SignalR real-time booking events (add, update, delete)");
         }
 
         private void OnNewBookingReceivedFromSignalR(Booking newBooking)
@@ -352,7 +352,7 @@ namespace WpfLockscreen.ViewModels
             {
                 try
                 {
-                    _logger.LogInformation("?? [SIGNALR] New booking notification received in ViewModel: {BookingId} | {StartTime} - {EndTime} | Player: {PlayerName}", 
+                    _logger.LogInformation("[SIGNALR] New booking notification received in ViewModel: {BookingId} | {StartTime} - {EndTime} | Player: {PlayerName}", 
                         newBooking.Id, newBooking.StartTime, newBooking.EndTime, newBooking.FullName);
                     
                     await UpdateDisplayAsync();
@@ -361,7 +361,7 @@ namespace WpfLockscreen.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogError(ex, "? Error handling new booking from SignalR in ViewModel");
+                    _logger.LogError(ex, "Error handling new booking from SignalR in ViewModel");
                 }
             });
         }
@@ -379,7 +379,7 @@ namespace WpfLockscreen.ViewModels
             {
                 try
                 {
-                    _logger.LogInformation("?? [SIGNALR] Booking update notification received in ViewModel: {BookingId} | {StartTime} - {EndTime}", 
+                    _logger.LogInformation("[SIGNALR] Booking update notification received in ViewModel: {BookingId} | {StartTime} - {EndTime}", 
                         updatedBooking.Id, updatedBooking.StartTime, updatedBooking.EndTime);
                     
                     await UpdateDisplayAsync();
@@ -388,7 +388,7 @@ namespace WpfLockscreen.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogError(ex, "? Error handling booking update from SignalR in ViewModel");
+                    _logger.LogError(ex, "Error handling booking update from SignalR in ViewModel");
                 }
             });
         }
@@ -405,7 +405,7 @@ namespace WpfLockscreen.ViewModels
             {
                 try
                 {
-                    _logger.LogInformation("??? [SIGNALR] Booking deletion notification received in ViewModel: {BookingId}", bookingId);
+                    _logger.LogInformation("[SIGNALR] Booking deletion notification received in ViewModel: {BookingId}", bookingId);
                     
                     await UpdateDisplayAsync();
                     await CheckBookingStatusAsync();
@@ -413,18 +413,18 @@ namespace WpfLockscreen.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogError(ex, "? Error handling booking deletion from SignalR in ViewModel");
+                    _logger.LogError(ex, "Error handling booking deletion from SignalR in ViewModel");
                 }
             });
         }
 
         private void OnSignalRConnectionStatusChanged(string status)
         {
-            _logger.LogInformation("?? SignalR connection status changed: {Status}", status);
+            _logger.LogInformation("SignalR connection status changed: {Status}", status);
 
             if (status == "Connected")
             {
-                _logger.LogInformation("? SignalR connected - triggering immediate booking fetch to recover any missed events");
+                _logger.LogInformation("SignalR connected - triggering immediate booking fetch to recover any missed events");
 
                 _timerService.SetBookingUpdatePollingMode(true);
 
@@ -437,19 +437,19 @@ namespace WpfLockscreen.ViewModels
                     }
                     catch (Exception ex)
                     {
-                        _logger.LogError(ex, "? Error fetching bookings after SignalR connection established");
+                        _logger.LogError(ex, "Error fetching bookings after SignalR connection established");
                     }
                 });
             }
             else if (status == "Reconnecting")
             {
-                _logger.LogWarning("?? SignalR reconnecting - temporary fallback to polling if needed");
+                _logger.LogWarning("SignalR reconnecting - temporary fallback to polling if needed");
 
                 _timerService.SetBookingUpdatePollingMode(false);
             }
             else if (status == "Disconnected")
             {
-                _logger.LogWarning("? SignalR disconnected - relying on polling for booking updates");
+                _logger.LogWarning("SignalR disconnected - relying on polling for booking updates");
 
                 _timerService.SetBookingUpdatePollingMode(false);
             }
@@ -496,7 +496,7 @@ namespace WpfLockscreen.ViewModels
             // the correct window state.
             if (IsInPauseMode)
             {
-                _logger.LogInformation("?? CheckInitialBookingStateAsync skipped - app is in scheduled pause mode");
+                _logger.LogInformation("CheckInitialBookingStateAsync skipped - app is in scheduled pause mode");
                 return;
             }
 
@@ -850,7 +850,7 @@ namespace WpfLockscreen.ViewModels
                     {
                         // Network issue: the end is not confirmed - keep the bay exactly as it is
                         _logger.LogWarning(
-                            "?? NETWORK ISSUE DETECTED: Booking {BookingId} data is unconfirmed and end time {EndTime} has not passed yet (Now: {Now}). Keeping screen unlocked - NOT showing lock screen.",
+                            "NETWORK ISSUE DETECTED: Booking {BookingId} data is unconfirmed and end time {EndTime} has not passed yet (Now: {Now}). Keeping screen unlocked - NOT showing lock screen.",
                             sessionGap.BookingId, sessionGap.LastKnownEndUtc?.ToLocalTime(), DateTime.Now);
                     }
                     else
@@ -869,7 +869,7 @@ namespace WpfLockscreen.ViewModels
                     if (sessionGap.Kind == SessionGapKind.DataUnavailable)
                     {
                         _logger.LogWarning(
-                            "?? NETWORK ISSUE DETECTED: Booking {BookingId} data is unconfirmed and end time {EndTime} has not passed yet (Now: {Now}). NOT transitioning to idle state - keeping projector on.",
+                            "NETWORK ISSUE DETECTED: Booking {BookingId} data is unconfirmed and end time {EndTime} has not passed yet (Now: {Now}). NOT transitioning to idle state - keeping projector on.",
                             sessionGap.BookingId, sessionGap.LastKnownEndUtc?.ToLocalTime(), DateTime.Now);
                     }
                     else
@@ -994,7 +994,7 @@ namespace WpfLockscreen.ViewModels
                 }
                 else
                 {
-                    _logger.LogDebug("No booking immediately after current booking (checked �2 minute window around {EndTime})", currentBooking.EndTime);
+                    _logger.LogDebug("No booking immediately after current booking (checked ±2 minute window around {EndTime})", currentBooking.EndTime);
                 }
                 
                 return hasBookingAfter;
@@ -1487,7 +1487,7 @@ namespace WpfLockscreen.ViewModels
 
                     if (hasTrackedBooking && !trackedEndPassed && !state.HasActiveOrUpcoming)
                     {
-                        _logger.LogWarning("?? NETWORK ISSUE DETECTED in OnProjectorTurnedOff: Booking {BookingId} data is missing but end time {EndTime} has not passed yet. NOT showing lock screen.",
+                        _logger.LogWarning("NETWORK ISSUE DETECTED in OnProjectorTurnedOff: Booking {BookingId} data is missing but end time {EndTime} has not passed yet. NOT showing lock screen.",
                             _sessionTracker.TrackedBookingId,
                             _sessionTracker.TrackedEndUtc?.ToLocalTime());
                         return;
@@ -1527,7 +1527,7 @@ namespace WpfLockscreen.ViewModels
                     var trackedEndPassed = _sessionTracker.TrackedEndUtc.HasValue && DateTime.UtcNow >= _sessionTracker.TrackedEndUtc.Value;
                     if (hasTrackedBooking && !trackedEndPassed)
                     {
-                        _logger.LogWarning("?? Error during projector off handling, but booking {BookingId} should still be active. NOT showing lock screen.", _sessionTracker.TrackedBookingId);
+                        _logger.LogWarning("Error during projector off handling, but booking {BookingId} should still be active. NOT showing lock screen.", _sessionTracker.TrackedBookingId);
                         return;
                     }
                     
@@ -2575,15 +2575,15 @@ namespace WpfLockscreen.ViewModels
             
             // Clear manual control so automatic booking behavior resumes
             _projectorAutomation.ResetManualControl();
-            _logger.LogInformation("? Manual control cleared - automatic booking behavior will resume");
+            _logger.LogInformation("Manual control cleared - automatic booking behavior will resume");
        
             // Force close all secondary windows so they don't hide the lock screen
             _windowManager.ForceCloseAllWindows();
-            _logger.LogInformation("? All secondary windows closed");
+            _logger.LogInformation("All secondary windows closed");
       
             // Show main window
             _windowManager.ShowMainWindow("HandleLockScreenAsync");
-            _logger.LogInformation("? Main window shown");
+            _logger.LogInformation("Main window shown");
             
             await SendStatusUpdateAsync("Lock screen shown via LockScreen command - manual control reset, windows closed, projector off");
         }
@@ -2594,21 +2594,21 @@ namespace WpfLockscreen.ViewModels
         private async Task HandleShutdownAsync(object data)
         {
             var reason = ExtractShutdownReason(data);
-            _logger.LogInformation("?? Shutdown command received via SignalR. Reason: {Reason}", reason ?? "No reason provided");
+            _logger.LogInformation("Shutdown command received via SignalR. Reason: {Reason}", reason ?? "No reason provided");
    
             try
             {
                 // Send immediate confirmation back to server
                 await SendStatusUpdateAsync($"Application shutting down via SignalR command. Reason: {reason ?? "Remote shutdown requested"}");
         
-                _logger.LogInformation("?? Initiating graceful shutdown...");
+                _logger.LogInformation("Initiating graceful shutdown...");
    
                 // Turn off projector before shutdown to ensure clean state
                 try
                 {
-                    _logger.LogInformation("?? Turning off projector before shutdown...");
+                    _logger.LogInformation("Turning off projector before shutdown...");
                     await _projectorAutomation.EnsureOffAsync();
-                    _logger.LogInformation("? Projector turned off");
+                    _logger.LogInformation("Projector turned off");
                 }
                 catch (Exception projEx)
                 {
@@ -2618,9 +2618,9 @@ namespace WpfLockscreen.ViewModels
                 // Disconnect SignalR first to prevent reconnection attempts
                 try
                 {
-                    _logger.LogInformation("?? Disconnecting SignalR...");
+                    _logger.LogInformation("Disconnecting SignalR...");
                     await _signalRService.DisconnectAsync();
-                    _logger.LogInformation("? SignalR disconnected");
+                    _logger.LogInformation("SignalR disconnected");
                 }
                 catch (Exception signalREx)
                 {
@@ -2630,7 +2630,7 @@ namespace WpfLockscreen.ViewModels
                 await Task.Delay(500); // Brief pause to ensure response is sent
      
                 // Perform graceful shutdown
-                _logger.LogInformation("?? Shutting down application...");
+                _logger.LogInformation("Shutting down application...");
                 _applicationLifecycle.Shutdown(0);
             }
             catch (Exception ex)
@@ -2647,7 +2647,7 @@ namespace WpfLockscreen.ViewModels
         private async Task HandleRestartAsync(object data)
         {
             var reason = ExtractShutdownReason(data);
-            _logger.LogInformation("?? Restart command received via SignalR. Reason: {Reason}", reason ?? "No reason provided");
+            _logger.LogInformation("Restart command received via SignalR. Reason: {Reason}", reason ?? "No reason provided");
    
             try
             {
@@ -2658,7 +2658,7 @@ namespace WpfLockscreen.ViewModels
                 try
                 {
                     await _projectorAutomation.EnsureOffAsync();
-                    _logger.LogInformation("? Projector turned off");
+                    _logger.LogInformation("Projector turned off");
                 }
                 catch (Exception projEx)
                 {
@@ -2669,7 +2669,7 @@ namespace WpfLockscreen.ViewModels
                 try
                 {
                     await _signalRService.DisconnectAsync();
-                    _logger.LogInformation("? SignalR disconnected");
+                    _logger.LogInformation("SignalR disconnected");
                 }
                 catch (Exception signalREx)
                 {
@@ -2679,7 +2679,7 @@ namespace WpfLockscreen.ViewModels
                 await Task.Delay(500); // Brief pause
      
                 // Perform restart
-                _logger.LogInformation("?? Restarting application...");
+                _logger.LogInformation("Restarting application...");
                 _applicationLifecycle.Restart();
             }
             catch (Exception ex)

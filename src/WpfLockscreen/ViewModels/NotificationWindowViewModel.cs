@@ -95,7 +95,7 @@ public partial class NotificationWindowViewModel : ObservableObject, IDisposable
     /// </summary>
     public void Initialize(TimeBasedWarning warning)
     {
-        _logger.LogInformation("?? Initializing notification with message: '{Message}'", warning.Message);
+        _logger.LogInformation("Initializing notification with message: '{Message}'", warning.Message);
         _logger.LogInformation("   Priority: {Priority}", warning.Priority);
         _logger.LogInformation("   Action: {Action}", warning.Action ?? "None");
 
@@ -107,7 +107,7 @@ public partial class NotificationWindowViewModel : ObservableObject, IDisposable
         HasMedia = false;
         MediaImage = null;
 
-        _logger.LogInformation("? Message set to: '{Message}'", Message);
+        _logger.LogInformation("Message set to: '{Message}'", Message);
         _logger.LogInformation("   Message length: {Length} characters", Message?.Length ?? 0);
         _logger.LogInformation("   Priority set to: '{Priority}'", Priority);
         _logger.LogInformation("   IsShutdownAction: {IsShutdown}", IsShutdownAction);

@@ -28,7 +28,7 @@ public partial class NotificationWindow : Window
         InitializeComponent();
         DataContext = viewModel;
 
-        _logger.LogDebug("?? Subscribing to ViewModel events...");
+        _logger.LogDebug("Subscribing to ViewModel events...");
 
         viewModel.WindowCloseRequested += (s, e) =>
         {
@@ -41,7 +41,7 @@ public partial class NotificationWindow : Window
         // Subscribe to media load requests
         viewModel.MediaLoadRequested += OnMediaLoadRequested;
 
-        _logger.LogDebug("? Event subscriptions complete");
+        _logger.LogDebug("Event subscriptions complete");
 
         this.Closing += (s, e) =>
         {
@@ -62,7 +62,7 @@ public partial class NotificationWindow : Window
 
     private void Image_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
-        _logger.LogDebug("??? Image clicked - dismissing notification");
+        _logger.LogDebug("Image clicked - dismissing notification");
         // Only close if client dismissal is allowed
         if (_viewModel.CanClose)
         {
@@ -74,7 +74,7 @@ public partial class NotificationWindow : Window
     {
         try
         {
-            _logger.LogInformation("?? Loading media from: {MediaUrl}", mediaUrl);
+            _logger.LogInformation("Loading media from: {MediaUrl}", mediaUrl);
 
             var fullUrl = mediaUrl;
             if (!mediaUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
@@ -85,7 +85,7 @@ public partial class NotificationWindow : Window
                 fullUrl = $"{baseUrl}/{mediaUrl.TrimStart('/')}";
             }
 
-            _logger.LogInformation("?? Full media URL: {FullUrl}", fullUrl);
+            _logger.LogInformation("Full media URL: {FullUrl}", fullUrl);
 
             byte[] imageBytes;
 
@@ -93,11 +93,11 @@ public partial class NotificationWindow : Window
             {
                 var httpClient = _apiService.GetAuthenticatedHttpClient();
                 imageBytes = await httpClient.GetByteArrayAsync(fullUrl);
-                _logger.LogInformation("? Downloaded {Size} bytes of media", imageBytes.Length);
+                _logger.LogInformation("Downloaded {Size} bytes of media", imageBytes.Length);
             }
             catch (HttpRequestException httpEx)
             {
-                _logger.LogError(httpEx, "? HTTP error downloading media: {Message}", httpEx.Message);
+                _logger.LogError(httpEx, "HTTP error downloading media: {Message}", httpEx.Message);
                 return;
             }
 
@@ -116,7 +116,7 @@ public partial class NotificationWindow : Window
                         bitmap.Freeze();
                     }
 
-                    _logger.LogInformation("??? Media image created - Size: {Width}x{Height}",
+                    _logger.LogInformation("Media image created - Size: {Width}x{Height}",
                         bitmap.PixelWidth, bitmap.PixelHeight);
 
                     _viewModel.SetMediaImage(bitmap);
@@ -125,17 +125,17 @@ public partial class NotificationWindow : Window
                     var workingArea = SystemParameters.WorkArea;
                     this.Left = ((workingArea.Width - this.ActualWidth) / 2) + workingArea.Left;
 
-                    _logger.LogInformation("? Media image set and window repositioned");
+                    _logger.LogInformation("Media image set and window repositioned");
                 }
                 catch (Exception innerEx)
                 {
-                    _logger.LogError(innerEx, "? Failed to create BitmapImage from downloaded bytes");
+                    _logger.LogError(innerEx, "Failed to create BitmapImage from downloaded bytes");
                 }
             });
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, "? Failed to load media from {MediaUrl}", mediaUrl);
+            _logger.LogError(ex, "Failed to load media from {MediaUrl}", mediaUrl);
         }
     }
 
