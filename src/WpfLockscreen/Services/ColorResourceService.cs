@@ -67,7 +67,7 @@ public class ColorResourceService : IColorResourceService
             var xamlContent = await File.ReadAllTextAsync(_colorResourcesXamlPath);
             var updatedXaml = UpdateColorInXaml(xamlContent, key, hexValue);
 
-            if (updatedXaml == xamlContent && !Regex.IsMatch(xamlContent, $@"<Color\s+x:Key=""{key}"">{hexValue}</Color>"))
+            if (!Regex.IsMatch(xamlContent, XamlColorPattern(key)))
             {
                 _logger.LogWarning("Color key not found in XAML: {Key}", key);
                 return false;
@@ -208,10 +208,12 @@ public class ColorResourceService : IColorResourceService
 
     private string UpdateColorInXaml(string xaml, string key, string hexValue)
     {
-        var pattern = $@"(<Color\s+x:Key=""{key}"">)#[0-9A-Fa-f]{{6}}(</Color>)";
+        var pattern = XamlColorPattern(key);
         var replacement = $@"$1{hexValue}$2";
         return Regex.Replace(xaml, pattern, replacement);
     }
+
+    private static string XamlColorPattern(string key) => $@"(<Color\s+x:Key=""{key}"">)#[0-9A-Fa-f]{{6}}(</Color>)";
 
     private async Task UpdateColorInJsonAsync(string key, string hexValue)
     {
