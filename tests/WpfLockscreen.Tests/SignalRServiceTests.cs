@@ -103,9 +103,9 @@ public class SignalRServiceTests
     /// <summary>Keeps the palettes that the theme service hands on.</summary>
     private sealed class PaletteSink : IThemeResourceSink
     {
-        public ConcurrentQueue<ModePaletteDto> Applied { get; } = new();
+        public ConcurrentQueue<ModePaletteDto?> Applied { get; } = new();
 
-        public Task ApplyAsync(ModePaletteDto palette)
+        public Task ApplyAsync(ModePaletteDto? palette)
         {
             Applied.Enqueue(palette);
             return Task.CompletedTask;
